@@ -158,7 +158,7 @@ namespace Seagull.Data.DataBuilder
                     {
                         return string.Format(
                             Seagull.Data.DataBuilder.Properties.Resources.DatabaseNameInUseWithFileFormat,
-                            DatabaseName, InUseFileName);
+                            InUseFileName);
                     }
 
                     return string.Format(

@@ -363,7 +363,7 @@ namespace Seagull.Data.DataBuilder
             {
                 // Opens without prefetching the schema, since only names and types are needed.
                 // Returns null when the file cannot be opened.
-                if (serializer.OpenInput(_databaseLocation, fPrefetchSchema:false))
+                if (serializer.OpenInput(_databaseLocation, exclusive: false))
                 { return serializer.ListTables(); }
             }
 
@@ -506,7 +506,7 @@ namespace Seagull.Data.DataBuilder
             using (var serializer =
                 DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.Unknown))
             {
-                if (serializer.OpenOutput(_databaseLocation, fForceSaveAs:false))
+                if (serializer.OpenOutput(_databaseLocation, isSaveAs: false))
                     { result = Adapter.Store(serializer); }
             }
 
@@ -532,7 +532,7 @@ namespace Seagull.Data.DataBuilder
 
             using (var serializer = DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.Unknown))
             {
-                if (serializer.OpenInput(_databaseLocation, fPrefetchSchema: true))
+                if (serializer.OpenInput(_databaseLocation, exclusive: true))
                 {
                     // The flags are refreshed from the file on every read, so the file overrides
                     // any earlier read-only state.
@@ -573,7 +573,7 @@ namespace Seagull.Data.DataBuilder
 
             using (var serializer = DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.Unknown))
             {
-                if (serializer.OpenInput(_databaseLocation, fPrefetchSchema: true))
+                if (serializer.OpenInput(_databaseLocation, exclusive: true))
                 {
                     IsLegacyFile = serializer.IsLegacyFormatDatabase;
                     IsReadOnly = serializer.IsReadOnlyDatabase;

@@ -28,6 +28,10 @@ namespace Seagull.Data.DataBuilder
         /// <summary>
         /// All tables regardless of type.
         /// </summary>
-        All
+        All,
+        /// <summary>
+        /// No table type.
+        /// </summary>
+        None
     }
 }

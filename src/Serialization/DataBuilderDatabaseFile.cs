@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using Seagull.Framework.Logging;
 using Seagull.Data.DataBuilder.Properties;
 using Seagull.Data.DataBuilder.SqlServer;
-using Seagull.Data.DataBuilder.Serialization.Providers;
-using Seagull.Data.ServerMapSerialization;
 
 namespace Seagull.Data.DataBuilder.Serialization
 {

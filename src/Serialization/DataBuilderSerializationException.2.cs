@@ -5,7 +5,7 @@ namespace Seagull.Data.DataBuilder.Serialization
     /// <summary>
     /// Exception thrown when the DataBuilder database serializer encounters a fatal error.
     /// </summary>
-    public class DataBuilderSerializationException : ApplicationException
+    public partial class DataBuilderSerializationException
     {
         /// <summary>
         /// Exception to indicate that the db encountered a fatal error.

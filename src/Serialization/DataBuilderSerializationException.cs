@@ -5,7 +5,7 @@ namespace Seagull.Data.DataBuilder.Serialization
     /// <summary>
     /// Supports Exception reporting from classes in the Serialization suite
     /// </summary>
-    public class DataBuilderSerializationException : Exception
+    public partial class DataBuilderSerializationException : Exception
     {
         public DataBuilderSerializationException() : base()
         {
