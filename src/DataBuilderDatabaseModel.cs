@@ -596,10 +596,9 @@ namespace Seagull.Data.DataBuilder
         /// <remarks>Call this override rather than the protected base version to save the specified database file.</remarks>
         public virtual bool Store(bool isSaveAs)
         {
-            // An empty, unmodified database is not written, and the call returns false even though
-            // nothing failed.
+            // An empty, unmodified database needs no save.
             if (IsEmpty && !IsModified)
-                { return false; }
+                { return true; }
 
             // Derived editors fix up numeric columns before serialization, so the stored data
             // includes their changes.
