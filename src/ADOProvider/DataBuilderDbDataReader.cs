@@ -650,9 +650,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// </summary>
         public void Reset()
         {
-            // Resetting moves the engine back to its first position, which lets the reader be
-            // enumerated again.
-            _queryEngine.MoveFirst();
+            // Before the first row, so the next MoveNext reads the first row again.
+            _queryEngine.Rewind();
         }
 
         #endregion

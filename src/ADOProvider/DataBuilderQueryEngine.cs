@@ -65,6 +65,35 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         #region Public Members
 
         /// <summary>
+        /// Resets the engine, keeps the connection, the command and the schema-only flag, parses the
+        /// command and fills RequiredTables. Returns false when the command is not a SELECT the
+        /// parser can read; RequiredTables is then empty and Execute must not be called.
+        /// </summary>
+        public bool PrepareQuery(DataBuilderDbConnection connection, string commandText, bool schemaOnly)
+        {
+            Reset();
+            // One engine serves every execution of its command, so what Reset leaves is cleared too.
+            RequiredTables.Clear();
+            ResultsSchema = null;
+            TypeOfQuery = 0;
+            _resultsView = null;
+            _selectComponents = null;
+
+            Connection = connection;
+            _selectCommand = commandText;
+            SchemaOnly = schemaOnly;
+
+            if (!SqlParserComponents.TryParse(commandText, out _selectComponents))
+            {
+                _logger.Info("Not a select the query engine can run: {0}", commandText);
+                return false;
+            }
+
+            RequiredTables.AddRange(_selectComponents.Tables);
+            return true;
+        }
+
+        /// <summary>
         /// Returns false when there is no source table, more than one required table, or the
         /// command cannot be parsed. A bad where or order-by clause throws instead.
         /// </summary>
@@ -119,9 +148,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         public string GetColumnMame(int ordinal)
         {
             if (ResultsSchema == null) { throw new InvalidOperationException(Resources.DataReaderInvalidStateText); }
-            // The upper bound allows ordinal equal to the row count, which then matches no row and
-            // returns null.
-            if (ordinal < 0 || ordinal > ResultsSchema.Rows.Count) { throw new IndexOutOfRangeException(); }
+            if (ordinal < 0 || ordinal >= ResultsSchema.Rows.Count) { throw new IndexOutOfRangeException(); }
             return ResultsSchema.AsEnumerable()
                                 .Where(myRow => myRow.Field<int>(DataBuilderMetaDataConstants.ColumnOrdinalColumn) == ordinal)
                                 .Select(myRow => myRow.Field<String>(DataBuilderMetaDataConstants.ColumnNameColumn)).FirstOrDefault();
@@ -130,7 +157,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         public Type GetColumnType(int ordinal)
         {
             if (ResultsSchema == null) { throw new InvalidOperationException(Resources.DataReaderInvalidStateText); }
-            if (ordinal < 0 || ordinal > Results.Columns.Count) { throw new IndexOutOfRangeException(); }
+            if (ordinal < 0 || ordinal >= Results.Columns.Count) { throw new IndexOutOfRangeException(); }
             return ResultsSchema.AsEnumerable()
                                 .Where(myRow => myRow.Field<int>(DataBuilderMetaDataConstants.ColumnOrdinalColumn) == ordinal)
                                 .Select(myRow => myRow.Field<Type>(DataBuilderMetaDataConstants.ColumnTypeColumn)).FirstOrDefault();
