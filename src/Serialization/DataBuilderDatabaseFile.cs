@@ -156,9 +156,8 @@ namespace Seagull.Data.DataBuilder.Serialization
                 }
                 throw;
             }
-            // Also reached when CreateDatabase returns false, so a false from the service still
-            // reports success without setting IsConnected.
-            return true;
+            // Reached when CreateDatabase returns false: the file is not connected.
+            return false;
         }
 
         // isSingular - true means that this is not an array of tests. So the function needs to report the state; arrays are intended to be fast.
