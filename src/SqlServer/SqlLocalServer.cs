@@ -171,6 +171,9 @@ namespace Seagull.Data.DataBuilder.SqlServer {
      return ExecDatabaseConnectedSql(connection, databaseName);
     }
    }
+   catch (DataBuilderDatabaseException ex) {
+    throw ex;
+   }
    catch (Exception ex) {
     _logger.Assert(false, ex.Message);
     throw new DataBuilderDatabaseException(ex);
