@@ -466,7 +466,7 @@ namespace Seagull.Data.DataBuilder
 
             _embeddedDatabases.Add(element);
 
-            return true;
+            return element.Status != EmbeddedDbStatus.Error;
         }
 
         /// <summary>
