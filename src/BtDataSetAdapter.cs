@@ -719,9 +719,9 @@ namespace Seagull.Data.DataBuilder
 			if (ordinal < 0)
 				return false;
 
-			// The requested position is clamped to 0..Count-1. When moving right it is then
-			// reduced by one: with 5 columns, moving ordinal 1 to 4 ends at ordinal 3.
-			int tempOrdinal = Math.Min(Math.Max(0, newOrdinal), parent.Columns.Count - 1);
+			// The requested position is an insertion point, clamped to 0..Count. When moving right
+			// it is then reduced by one: with 5 columns, moving ordinal 1 to 5 ends at ordinal 4.
+			int tempOrdinal = Math.Min(Math.Max(0, newOrdinal), parent.Columns.Count);
 			if (tempOrdinal == ordinal)
 				return false;
 
