@@ -274,8 +274,9 @@ namespace Seagull.Data.DataBuilder
                     break;
             }
 
-            // An unsupported usage type returns false here, because no table was created.
-            return newTable != null;
+            // An unsupported usage type returns false here, because no table was created. A created
+            // table takes the usage type asked for, so a translation table keeps its own type.
+            return (newTable != null) && Adapter.SetTableProperty(tableName, BtDataSet.TableUsageTypeColumn, tableType);
         }
 
         /// <summary>
