@@ -274,6 +274,10 @@ namespace Seagull.Data.DataBuilder
                     break;
             }
 
+            // The table keeps the usage type asked for, so translation tables are listed as such.
+            if (newTable != null)
+                { Adapter.SetTableProperty(tableName, BtDataSet.TableUsageTypeColumn, tableType); }
+
             // An unsupported usage type returns false here, because no table was created.
             return newTable != null;
         }
