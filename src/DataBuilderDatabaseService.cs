@@ -233,10 +233,11 @@ namespace Seagull.Data.DataBuilder
                 file = connectionInfo.DatabaseFile;
             }
 
-            // The file state is checked only for a new connection or once the element's 20 second
-            // RefreshTimer has run out. Within that window a reused connection keeps the read-only
-            // flag from its last check, which keeps repeated connects cheap.
-            if (addConnection || connectionInfo.RefreshTimer.Expired)
+            // The file state is checked for a new connection, for one whose file was missing at its
+            // last check, or once the element's 20 second RefreshTimer has run out. Within that
+            // window a reused connection keeps the read-only flag from its last check, which keeps
+            // repeated connects cheap.
+            if (addConnection || !file.FileExists || connectionInfo.RefreshTimer.Expired)
             {
                 file.DetermineState(false, OperationType.Open);
             }
