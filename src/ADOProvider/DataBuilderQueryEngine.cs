@@ -157,7 +157,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         public Type GetColumnType(int ordinal)
         {
             if (ResultsSchema == null) { throw new InvalidOperationException(Resources.DataReaderInvalidStateText); }
-            if (ordinal < 0 || ordinal >= Results.Columns.Count) { throw new IndexOutOfRangeException(); }
+            if (ordinal < 0 || ordinal >= ResultsSchema.Rows.Count) { throw new IndexOutOfRangeException(); }
             return ResultsSchema.AsEnumerable()
                                 .Where(myRow => myRow.Field<int>(DataBuilderMetaDataConstants.ColumnOrdinalColumn) == ordinal)
                                 .Select(myRow => myRow.Field<Type>(DataBuilderMetaDataConstants.ColumnTypeColumn)).FirstOrDefault();
@@ -223,21 +223,22 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             }
 
             var myTable = _sourceTables.First();
-            // No fields and no filter means the whole table is copied unchanged.
-            if (_selectComponents.Fields.Count == 0 && string.IsNullOrWhiteSpace(_selectComponents.Filter))
+            // No fields, no filter and no DISTINCT means the whole table is copied unchanged.
+            if (_selectComponents.Fields.Count == 0 && string.IsNullOrWhiteSpace(_selectComponents.Filter) && _selectComponents.AllowDuplicates)
             {
                 TypeOfQuery = QueryType.DirectCopy;
             }
             else
             {
-                // Selecting every column in any order keeps the type unset (zero) unless the
-                // Filtered check below adds a flag.
-                if (_selectComponents.Fields.Count != myTable.Columns.Count) { TypeOfQuery = QueryType.SubFields; }
+                // Selecting every column, by * or in any order, keeps the type unset (zero) unless
+                // the Filtered check below adds a flag.
+                if (_selectComponents.Fields.Count > 0 && _selectComponents.Fields.Count != myTable.Columns.Count) { TypeOfQuery = QueryType.SubFields; }
             }
 
-            // Sub-queries, TOP and ORDER BY all go through the DataView, so any one of them sets
-            // Filtered.
+            // Sub-queries, WHERE, TOP and ORDER BY all go through the DataView, so any one of them
+            // sets Filtered.
             if (_selectComponents.Queries.Count > 0 ||
+                !string.IsNullOrWhiteSpace(_selectComponents.Filter) ||
                 _selectComponents.TopNRows > 0 ||
                 _selectComponents.OrderBy.Count > 0)
             {
@@ -345,11 +346,12 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 }
                 Results.PrimaryKey = usedPrimaryKeys.ToArray();
                 unusedColumns.ForEach(c => Results.Columns.Remove(c));
+                // The kept columns take the select-list order, the order of ToTable's output and
+                // of the ordinals in ResultsSchema.
+                _selectComponents.Fields.ForEach(f => Results.Columns[f.ColumnName].SetOrdinal(_selectComponents.Fields.IndexOf(f)));
                 // Unfortunately, the specification does not show a way to set a fast top N number, so we'll use LINQ to set it.
                 foreach (var row in _resultsView.ToTable(duplicates, _selectComponents.Fields.Select(f => f.ColumnName).ToArray()).AsEnumerable().Take(_topCount))
                 {
-                    // This relies on the trimmed clone having the same columns in the same order
-                    // as ToTable's output.
                     Results.Rows.Add(row.ItemArray);
                 }
             }
