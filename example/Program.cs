@@ -39,6 +39,23 @@ namespace Seagull.Data.DataBuilder.Example
             Console.WriteLine("AddPhrase P1 es-MX: {0}", service.AddPhrase(library, "Alérgenos", "P1 es", "es-MX", null, null, null));
             Console.WriteLine("LookupTranslation P1: {0}", service.LookupTranslation(library, "P1", System.Globalization.CultureInfo.CurrentCulture.Name));
 
+            // The same file read through the ADO.NET provider.
+            const string select = "SELECT ID, [en-US] FROM Phrases ORDER BY ID";
+            using (var connection = new ADOProvider.DataBuilderDbConnection(new ADOProvider.DataBuilderDbConnectionStringBuilder { DataSource = file }.ConnectionString))
+            {
+                connection.Open();
+                System.Data.Common.DbCommand command = connection.CreateCommand();
+                command.CommandText = select;
+                Console.WriteLine("{0}:", select);
+                using (System.Data.Common.DbDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        Console.WriteLine("  row {0}: {1}", reader.GetValue(0), reader.GetValue(1));
+                    }
+                }
+            }
+
             // A label format keeps its database as bytes: cache it, change it, and read the bytes back.
             Console.WriteLine("InitializeFormatDatabaseCache: {0}", service.InitializeFormatDatabaseCache(null, BtDataSetStorageVersions.Final));
             Console.WriteLine("PrepareFormatDatabaseCache: {0}", service.PrepareFormatDatabaseCache());
