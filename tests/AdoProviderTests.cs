@@ -14,9 +14,7 @@ namespace Seagull.Data.DataBuilder.Tests
         // A database file made by the library: a user table Parts (ID key, Name, Qty) and a text table.
         private static string CreatePartsDatabase()
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            string file = Path.Combine(folder, "Parts" + DataBuilderDatabaseLocation.FileExtension);
+            string file = Path.Combine(TestFolder.Create(), "Parts" + DataBuilderDatabaseLocation.FileExtension);
             Assert.True(DataBuilderDatabaseService.Instance.CreateDatabase(file));
             using (var model = new DataBuilderDatabaseModel(false, file))
             {

@@ -9,26 +9,9 @@ using Xunit;
 
 namespace Seagull.Data.DataBuilder.Tests
 {
-    public class ConnectionTests : IDisposable
+    public class ConnectionTests : DocumentOwnerTests
     {
-        private readonly DataBuilderDatabaseService _service = DataBuilderDatabaseService.Instance;
-        private readonly IntPtr _savedOwner = DataBuilderDatabaseService.Instance.DocumentOwnerId;
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
-        public ConnectionTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            _service.DocumentOwnerId = _savedOwner;
-        }
-
-        private static IntPtr NewOwner()
-        {
-            return new IntPtr((Guid.NewGuid().GetHashCode() & 0x3FFFFFFF) | 0x1000);
-        }
+        private readonly string _folder = TestFolder.Create();
 
         // A database file with translation libraries; their names are unique, as the service finds
         // libraries by name alone.

@@ -5,21 +5,8 @@ using Xunit;
 
 namespace Seagull.Data.DataBuilder.Tests
 {
-    public class ControlTableTests : IDisposable
+    public class ControlTableTests : DocumentOwnerTests
     {
-        private readonly DataBuilderDatabaseService _service = DataBuilderDatabaseService.Instance;
-        private readonly IntPtr _savedOwner = DataBuilderDatabaseService.Instance.DocumentOwnerId;
-
-        public void Dispose()
-        {
-            _service.DocumentOwnerId = _savedOwner;
-        }
-
-        private void OpenDocument()
-        {
-            _service.DocumentOwnerId = new IntPtr((Guid.NewGuid().GetHashCode() & 0x3FFFFFFF) | 0x1000);
-        }
-
         private static string ControlXml(params string[] names)
         {
             var dataSet = new DataSet("NewDataSet");

@@ -8,17 +8,10 @@ namespace Seagull.Data.DataBuilder.Tests
 {
     public class DatabaseModelTests
     {
-        private static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void DatabaseFileIsCreatedLoadedTableByTableAndSavedAs()
         {
-            string folder = NewFolder();
+            string folder = TestFolder.Create();
             string file = Path.Combine(folder, "Parts.btdb");
             string copy = Path.Combine(folder, "Copy.btdb");
             string textName, userName;
@@ -81,7 +74,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void GeneratedTableNamesSkipNamesInUseAndRemovedTablesFreeTheirNames()
         {
-            using (var model = new DataBuilderDatabaseModel(true, Path.Combine(NewFolder(), "Names.btdb")))
+            using (var model = new DataBuilderDatabaseModel(true, Path.Combine(TestFolder.Create(), "Names.btdb")))
             {
                 // A table the namer never issued, as an import or paste would add it.
                 model.ImportTables(DataSetWith(new DataTable("Tables1")), false);
@@ -108,7 +101,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void ImportedTablesJoinTheDatabaseAndMergedRowsAreStored()
         {
-            string file = Path.Combine(NewFolder(), "Import.btdb");
+            string file = Path.Combine(TestFolder.Create(), "Import.btdb");
             using (var model = new DataBuilderDatabaseModel(true, file))
             {
                 var parts = new DataTable("Parts");
@@ -138,7 +131,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void RowsMarkedForDeletionCanBeRestoredAndDeletedRowsAreNotStored()
         {
-            string file = Path.Combine(NewFolder(), "Rows.btdb");
+            string file = Path.Combine(TestFolder.Create(), "Rows.btdb");
             using (var model = new DataBuilderDatabaseModel(true, file))
             {
                 DataTable parts = model.Adapter.CreateTable("Parts");

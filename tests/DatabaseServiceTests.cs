@@ -10,9 +10,7 @@ namespace Seagull.Data.DataBuilder.Tests
         // a name of its own.
         internal static string NewFile(string name)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return Path.Combine(folder, name + Guid.NewGuid().ToString("N") + ".btdb");
+            return Path.Combine(TestFolder.Create(), name + Guid.NewGuid().ToString("N") + ".btdb");
         }
 
         [Fact]

@@ -6,22 +6,8 @@ using Xunit;
 
 namespace Seagull.Data.DataBuilder.Tests
 {
-    public class FormatCacheTests : IDisposable
+    public class FormatCacheTests : DocumentOwnerTests
     {
-        private readonly DataBuilderDatabaseService _service = DataBuilderDatabaseService.Instance;
-        private readonly IntPtr _savedOwner = DataBuilderDatabaseService.Instance.DocumentOwnerId;
-
-        public void Dispose()
-        {
-            _service.DocumentOwnerId = _savedOwner;
-        }
-
-        // Each test opens its own "document", so the process-wide caches of other tests stay apart.
-        private void OpenDocument()
-        {
-            _service.DocumentOwnerId = new IntPtr((Guid.NewGuid().GetHashCode() & 0x3FFFFFFF) | 0x1000);
-        }
-
         // String columns without MaxLength, so Mono can also write it as version Two.
         private static BtDataSet FormatDataSet()
         {

@@ -9,13 +9,6 @@ namespace Seagull.Data.DataBuilder.Tests
 {
     public class SqlServerTests
     {
-        private static string NewFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         // A file long enough for the boot page check, with the given 16-bit version at byte 73828.
         private static string WriteSqlServerFile(string folder, string name, short version)
         {
@@ -29,7 +22,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void ALegacyFileIsSeenAsLegacyThenTheServerLookupEndsInAProviderError()
         {
-            string file = WriteSqlServerFile(NewFolder(), "Parts.btdb", 782);
+            string file = WriteSqlServerFile(TestFolder.Create(), "Parts.btdb", 782);
 
             var error = Assert.Throws<DataBuilderDatabaseException>(
                 () => DataBuilderDatabaseService.Instance.DetermineDatabaseState(file));
@@ -45,7 +38,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void TheSqlServerSerializerReadsAnXmlFileAndFailsOnlyWhenClosingConnectsIt()
         {
-            string file = Path.Combine(NewFolder(), "Parts.btdb");
+            string file = Path.Combine(TestFolder.Create(), "Parts.btdb");
             Assert.True(DataBuilderDatabaseService.Instance.CreateDatabase(file));
 
             IDataBuilderDatabaseSerializer serializer =
@@ -61,7 +54,7 @@ namespace Seagull.Data.DataBuilder.Tests
         [Fact]
         public void OnlyVersion782AtTheBootPageMakesAFileLegacy()
         {
-            string folder = NewFolder();
+            string folder = TestFolder.Create();
 
             var other = new DataBuilderDatabaseFile(new DataBuilderDatabaseLocation(WriteSqlServerFile(folder, "Other.btdb", 781)));
             Assert.Equal(FileStateDetermination.Failed, other.DetermineStateNoServer(false, true));
