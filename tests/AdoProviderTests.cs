@@ -76,6 +76,18 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void AQueryOnAMissingTableLeavesTheConnectionReadyForTheNext()
+        {
+            DbConnection connection = OpenConnection(CreatePartsDatabase());
+            DbCommand command = connection.CreateCommand();
+            command.CommandText = "SELECT * FROM NoSuch";
+            Assert.Throws<ArgumentException>(() => command.ExecuteReader());
+            Assert.Equal(ConnectionState.Open, connection.State);
+
+            Assert.Equal(5, Query(connection, "SELECT * FROM Parts").Count);
+        }
+
+        [Fact]
         public void ChosenFieldsComeInSelectOrderFilteredAndSorted()
         {
             DbConnection connection = OpenConnection(CreatePartsDatabase());

@@ -602,10 +602,16 @@ namespace Seagull.Data.DataBuilder.Serialization
             return null;
          }
          DataTable table = new DataTable(tableName);
-         // Rewinding after each read lets any number of tables be read from the same stream in
-         // turn.
-         table.ReadXml(PersistentStream);
-         PersistentStream.Seek(0, SeekOrigin.Begin);
+         // Rewinding after each read, failed or not, lets any number of tables be read from the
+         // same stream in turn.
+         try
+         {
+            table.ReadXml(PersistentStream);
+         }
+         finally
+         {
+            PersistentStream.Seek(0, SeekOrigin.Begin);
+         }
          return table;
       }
 
