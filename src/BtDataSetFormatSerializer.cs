@@ -102,7 +102,7 @@ namespace Seagull.Data.DataBuilder
 				_logger.Assert(false, ex.Message);
 			}
 			
-			return null;
+			return new BtDataSet();  // return an empty set in this case
 		}
 		
 		//----------------------------------------------------------------------------------------------------

@@ -89,7 +89,7 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
-        public void UnreadableBytesLeaveTheCacheInError()
+        public void UnreadableBytesGiveAnEmptyCacheThatStillTakesAControlTable()
         {
             byte[] good = BtDataSetFormatSerializer.SerializeToBytes(FormatDataSet(), BtDataSetStorageVersions.Final);
             var cases = new[]
@@ -101,13 +101,17 @@ namespace Seagull.Data.DataBuilder.Tests
             foreach (var bad in cases)
             {
                 OpenDocument();
-                Assert.False(_service.InitializeFormatDatabaseCache(bad.Item1, bad.Item2));
-                Assert.Equal(EmbeddedDbStatus.Error, _service.GetCacheStatusForFormat());
-                Assert.False(_service.InitializeFormatDatabaseCache(good, BtDataSetStorageVersions.Final));
-                Assert.False(_service.PrepareFormatDatabaseCache());
+                Assert.True(_service.InitializeFormatDatabaseCache(bad.Item1, bad.Item2));
+                Assert.Equal(EmbeddedDbStatus.Cached, _service.GetCacheStatusForFormat());
                 Assert.False(_service.HasFormatDatabaseData());
-                Assert.Null(_service.GetDatabaseBytesForFormat(BtDataSetStorageVersions.Final));
             }
+
+            var control = new DataSet("NewDataSet");
+            control.Tables.Add("Anything").Columns.Add("Name", typeof(string));
+            control.Tables[0].Rows.Add("Bolt");
+            _service.InitializeFormControlDatabaseCache("C1", DataBuilderDatabaseService.DataSetToXml(control));
+            DataSet back = DataBuilderDatabaseService.XmlToDataSet(_service.GetControlDataAsXml("C1"));
+            Assert.Equal("Bolt", back.Tables["C1"].Rows[0]["Name"]);
 
             // A document whose cache was never initialized has none to prepare or update.
             OpenDocument();
