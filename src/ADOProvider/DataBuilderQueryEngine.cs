@@ -348,7 +348,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 unusedColumns.ForEach(c => Results.Columns.Remove(c));
                 // The kept columns take the select-list order, the order of ToTable's output and
                 // of the ordinals in ResultsSchema.
-                _selectComponents.Fields.ForEach(f => Results.Columns[f.ColumnName].SetOrdinal(_selectComponents.Fields.IndexOf(f)));
+                for (int i = 0; i < _selectComponents.Fields.Count; i++) { Results.Columns[_selectComponents.Fields[i].ColumnName].SetOrdinal(i); }
                 // Unfortunately, the specification does not show a way to set a fast top N number, so we'll use LINQ to set it.
                 foreach (var row in _resultsView.ToTable(duplicates, _selectComponents.Fields.Select(f => f.ColumnName).ToArray()).AsEnumerable().Take(_topCount))
                 {
