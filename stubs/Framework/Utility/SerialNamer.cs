@@ -14,8 +14,8 @@ namespace Seagull.Framework.Utility
         private readonly string _prefix;
         private readonly string _format;
         private readonly int _firstNumber;
-        // The names taken, issued or reserved; the value tells whether the name was reserved.
-        private readonly Dictionary<string, bool> _taken;
+        // The names taken, issued or reserved.
+        private readonly HashSet<string> _taken;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="SerialNamer"/> class.
@@ -29,7 +29,7 @@ namespace Seagull.Framework.Utility
             _prefix = prefix;
             _format = format;
             _firstNumber = firstNumber;
-            _taken = new Dictionary<string, bool>(capacity, StringComparer.OrdinalIgnoreCase);
+            _taken = new HashSet<string>(capacity, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -41,9 +41,8 @@ namespace Seagull.Framework.Utility
             for (int number = _firstNumber; ; number++)
             {
                 string name = string.Format(_format, _prefix, number);
-                if (!_taken.ContainsKey(name))
+                if (_taken.Add(name))
                 {
-                    _taken.Add(name, false);
                     return name;
                 }
             }
@@ -67,7 +66,7 @@ namespace Seagull.Framework.Utility
         {
             if (name != null)
             {
-                _taken[name] = true;
+                _taken.Add(name);
             }
         }
 
