@@ -7,7 +7,7 @@ namespace Seagull.Data.DataBuilder.Tests
 {
     public class ControlTableTests : DocumentOwnerTests
     {
-        private static string ControlXml(params string[] names)
+        internal static string ControlXml(params string[] names)
         {
             var dataSet = new DataSet("NewDataSet");
             DataTable table = dataSet.Tables.Add("Anything");

@@ -106,10 +106,7 @@ namespace Seagull.Data.DataBuilder.Tests
                 Assert.False(_service.HasFormatDatabaseData());
             }
 
-            var control = new DataSet("NewDataSet");
-            control.Tables.Add("Anything").Columns.Add("Name", typeof(string));
-            control.Tables[0].Rows.Add("Bolt");
-            _service.InitializeFormControlDatabaseCache("C1", DataBuilderDatabaseService.DataSetToXml(control));
+            _service.InitializeFormControlDatabaseCache("C1", ControlTableTests.ControlXml("Bolt"));
             DataSet back = DataBuilderDatabaseService.XmlToDataSet(_service.GetControlDataAsXml("C1"));
             Assert.Equal("Bolt", back.Tables["C1"].Rows[0]["Name"]);
 
