@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Data;
 using System.IO;
 using System.Runtime.Serialization;
@@ -179,8 +180,22 @@ namespace Seagull.Data.DataBuilder
 					return System.Type.GetType(string.Format("{0}, {1}", "Seagull.Data.DataBuilder.BtDataSet", execAssemblyFullName));
 				}
 				
-				return null;
+				// Besides the data set itself, only the framework types that its binary form holds are read.
+				Type frameworkType = Array.Find(_frameworkTypes, type => type.FullName == typeName);
+				
+				if (frameworkType == null)
+				{
+					throw new SerializationException(string.Format("Type {0} is not part of a BtDataSet", typeName));
+				}
+				
+				return frameworkType;
 			}
+			
+			private static readonly Type[] _frameworkTypes =
+			{
+				typeof(Version), typeof(ArrayList), typeof(Hashtable), typeof(BitArray), typeof(PropertyCollection),
+				typeof(SerializationFormat), typeof(SchemaSerializationMode), typeof(DBNull).Assembly.GetType("System.UnitySerializationHolder")
+			};
 		}
 		
 		//----------------------------------------------------------------------------------------------------

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
@@ -92,9 +93,13 @@ namespace Seagull.Data.DataBuilder.Tests
         public void UnreadableBytesGiveAnEmptyCacheThatStillTakesAControlTable()
         {
             byte[] good = BtDataSetFormatSerializer.SerializeToBytes(FormatDataSet(), BtDataSetStorageVersions.Final);
+            // Binary bytes that name a type a data set does not hold are not read.
+            BtDataSet foreign = FormatDataSet();
+            foreign.ExtendedProperties["Parts"] = new List<string> { "Bolt" };
             var cases = new[]
             {
                 Tuple.Create(new byte[] { 1, 2, 3 }, BtDataSetStorageVersions.Two),
+                Tuple.Create(BtDataSetFormatSerializer.SerializeToBytes(foreign, BtDataSetStorageVersions.Two), BtDataSetStorageVersions.Two),
                 Tuple.Create(Encoding.UTF8.GetBytes("<BtDataSet"), BtDataSetStorageVersions.Final),
                 Tuple.Create(good, BtDataSetStorageVersions.One),
             };
