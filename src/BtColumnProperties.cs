@@ -83,13 +83,12 @@ namespace Seagull.Data.DataBuilder
 
             ColumnName = column.ColumnName;
             FieldTypeEnum newFieldType;
-            // Column types not tested for (long, double, float and others) fall through to Text,
-            // so a double column read back here becomes Text, not Number.
+            // Column types not tested for (long, float and others) fall through to Text.
             DataTypeToFieldType(column.DataType, out newFieldType);
             FieldType = newFieldType;
-            // Redundant with the reset done by the FieldType setter, but it keeps Format correct
-            // if the setter stops resetting it.
-            Format = GetDefaultFormatOption(newFieldType);
+            // A double column is a Number in Scientific format, the format that maps back to
+            // double; other columns take their field type's default format.
+            Format = (column.DataType == typeof(double)) ? FormatOptionEnum.Scientific : GetDefaultFormatOption(newFieldType);
         }
 
         #region Static Methods
@@ -151,7 +150,7 @@ namespace Seagull.Data.DataBuilder
                 fieldType = FieldTypeEnum.Text;
                 return;
             }
-            if (columnType == typeof(decimal))
+            if (columnType == typeof(decimal) || columnType == typeof(double))
             {
                 fieldType = FieldTypeEnum.Number;
                 return;

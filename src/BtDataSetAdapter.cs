@@ -719,15 +719,11 @@ namespace Seagull.Data.DataBuilder
 			if (ordinal < 0)
 				return false;
 
-			// The requested position is an insertion point, clamped to 0..Count. When moving right
-			// it is then reduced by one: with 5 columns, moving ordinal 1 to 5 ends at ordinal 4.
-			int tempOrdinal = Math.Min(Math.Max(0, newOrdinal), parent.Columns.Count);
+			// The requested position is the column's new ordinal, clamped to 0..Count-1: with 5
+			// columns, moving ordinal 1 to 4 ends at ordinal 4.
+			int tempOrdinal = Math.Min(Math.Max(0, newOrdinal), parent.Columns.Count - 1);
 			if (tempOrdinal == ordinal)
 				return false;
-
-			// adjust destination index if source is before destination index; source will be removed causing offset to destination
-			if (tempOrdinal > ordinal)
-				tempOrdinal--;
 
 			column.SetOrdinal(tempOrdinal);
 			_tableStateCurator.MarkSchemaChanged(parent.TableName);
@@ -1310,14 +1306,16 @@ namespace Seagull.Data.DataBuilder
 			// committed along with everything else.
 			SetDatabaseSchemaVersion(BtDataSet.CurrentSchemaVersion);
 
-			// prepare DataSet and Tables for transaction
-			_dataSet.AcceptChanges();
-
 			// perform the operation
 			bool retVal = serializer.Store(_dataSet, _tableStateCurator);
 
-			// clean the state collector to avoid another save
-			_tableStateCurator.ClearStateChanges();
+			// Only a store that succeeded commits the changes and cleans the state collector to
+			// avoid another save; after a failed one the edits stay unsaved.
+			if (retVal)
+			{
+				_dataSet.AcceptChanges();
+				_tableStateCurator.ClearStateChanges();
+			}
 
 			return retVal;
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using Seagull.Data.DataBuilder.Serialization;
 using Xunit;
 
 namespace Seagull.Data.DataBuilder.Tests
@@ -92,7 +93,7 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
-        public void MoveColumnTakesAnInsertionPoint()
+        public void MoveColumnPlacesTheColumnAtTheNewOrdinal()
         {
             var adapter = new BtDataSetAdapter(new BtDataSet());
             adapter.CreateTable("T");
@@ -100,17 +101,40 @@ namespace Seagull.Data.DataBuilder.Tests
                 adapter.CreateColumn(new BtColumnProperties("T", name));
             string Order() => string.Concat(adapter.GetTable("T").Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 
-            Assert.True(adapter.MoveColumn("T", "B", 5));    // to the end
+            Assert.True(adapter.MoveColumn("T", "B", 4));    // to the end
             Assert.Equal("ACDEB", Order());
-            Assert.True(adapter.MoveColumn("T", "A", 3));    // before the column at 3
-            Assert.Equal("CDAEB", Order());
+            Assert.True(adapter.MoveColumn("T", "A", 1));
+            Assert.Equal("CADEB", Order());
             Assert.True(adapter.MoveColumn("T", "E", -1));
-            Assert.Equal("ECDAB", Order());
+            Assert.Equal("ECADB", Order());
             Assert.True(adapter.MoveColumn("T", "E", 99));
-            Assert.Equal("CDABE", Order());
+            Assert.Equal("CADBE", Order());
             Assert.False(adapter.MoveColumn("T", "C", 0));
             Assert.False(adapter.MoveColumn("T", "Z", 0));
-            Assert.Equal("CDABE", Order());
+            Assert.Equal("CADBE", Order());
+        }
+
+        [Fact]
+        public void ATableAddedWithColumnsGetsTheirFieldTypes()
+        {
+            var adapter = new BtDataSetAdapter(new BtDataSet());
+            var readings = new DataTable("Readings");
+            readings.Columns.Add("Value", typeof(double));
+            adapter.DataSource.Tables.Add(readings);
+
+            Assert.Equal("Number", adapter.GetColumnProperty("Readings", "Value", ColumnPropertyName.FieldType));
+            Assert.Equal("Scientific", adapter.GetColumnProperty("Readings", "Value", ColumnPropertyName.Format));
+        }
+
+        [Fact]
+        public void AFailedStoreLeavesTheEditsUnsaved()
+        {
+            var adapter = new BtDataSetAdapter(new BtDataSet());
+            adapter.CreateTable("T");
+            // A serializer that was never opened has nothing to write to.
+            using (var serializer = DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.PlainXml))
+                Assert.False(adapter.Store(serializer));
+            Assert.True(adapter.IsDataSourceModified);
         }
 
         [Fact]
