@@ -225,9 +225,10 @@ namespace Seagull.Data.DataBuilder
 			}
 			
 			if (!fileOrDatabaseName.Contains(System.IO.Path.DirectorySeparatorChar) && 
-				!fileOrDatabaseName.Contains(System.IO.Path.PathSeparator))
+				!fileOrDatabaseName.Contains(System.IO.Path.AltDirectorySeparatorChar))
 			{
 				DatabaseName = fileOrDatabaseName;
+				IsMappedFile = false;
 				return true;
 			}
 			
@@ -274,7 +275,7 @@ namespace Seagull.Data.DataBuilder
 				return null;
 			}
 			
-			return PathToFile + "\\" + simpleName + BackupPostfix + DateTime.Now.ToString("_MM-dd-yyyy_hh_mm_ss")
+			return PathToFile + "\\" + simpleName + BackupPostfix + DateTime.Now.ToString("_MM-dd-yyyy_HH_mm_ss")
 				+ FileExtension;
 		}
 		
@@ -339,6 +340,8 @@ namespace Seagull.Data.DataBuilder
 		private void RestoreState()
 		{
 			DatabaseName = OriginalDatabaseName;
+			// Clear freed the name; it is taken again so that the namer does not hand it out twice.
+			_databaseNamer.ReserveName(OriginalDatabaseName);
 			FileSystemFileName = OriginalFileSystemFileName;
 
 			_pathToFile = _oldPathToFile;

@@ -28,6 +28,12 @@ namespace Seagull.Data.DataBuilder.Tests
             // A folder is kept as the path to the file; the name stays as it was.
             Assert.False(location.ParseName(Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar)));
             Assert.Equal("Parts", location.DatabaseName);
+
+            // A mapped file, then a plain name: the location is no longer a mapped one.
+            Assert.True(location.ParseName(Path.Combine(location.MappedFileLocation, "Parts_mapped.btdb")));
+            Assert.True(location.IsMappedFile);
+            Assert.True(location.ParseName("Parts"));
+            Assert.False(location.IsMappedFile);
         }
 
         [Fact]
@@ -42,6 +48,10 @@ namespace Seagull.Data.DataBuilder.Tests
 
             DataBuilderDatabaseLocation.FreeDatabaseMonikerName(first.DatabaseName);
             Assert.Equal(first.DatabaseName, DataBuilderDatabaseLocation.CreateNewDatabaseLocation().DatabaseName);
+
+            // A blank name leaves the location as it was, its name still taken.
+            Assert.False(second.ParseName(" "));
+            Assert.NotEqual(second.DatabaseName, DataBuilderDatabaseLocation.CreateNewDatabaseLocation().DatabaseName);
         }
     }
 }
