@@ -94,7 +94,7 @@ namespace Seagull.Data.DataBuilder.Tests
                 "\n\t[Name] nvarchar(40)," +
                 "\n\t[Active] bit," +
                 "\n\t[Code]]] nvarchar(max)," +
-                "\n\tCONSTRAINT [PK_Part_List] PRIMARY KEY (Id)" +
+                "\n\tCONSTRAINT [PK_Part_List] PRIMARY KEY ([Id])" +
                 "\n);" +
                 "\n\nALTER TABLE [Part List] ADD CONSTRAINT [UK_Part_List_Id] UNIQUE ([Id]);" +
                 "\nALTER TABLE [Part List] ADD CONSTRAINT [DF_Part_List_Name] DEFAULT ('O''Neil') FOR [Name];" +
@@ -102,6 +102,10 @@ namespace Seagull.Data.DataBuilder.Tests
                 "\nALTER TABLE [Part List] ADD CONSTRAINT [UK_Part_List_Code]]] UNIQUE ([Code]]]);" +
                 "\n\nCREATE INDEX [IDX_Part_List_Id] ON [Part List] ([Id]);;",
                 SqlGenerator.GenerateCreateTableSql(table));
+
+            var coded = new DataTable("T");
+            coded.PrimaryKey = new[] { coded.Columns.Add("Code]") };
+            Assert.Contains("\nCREATE INDEX [IDX_T_Code]]] ON [T] ([Code]]]);", SqlGenerator.GenerateCreateTableSql(coded));
         }
 
         [Fact]
@@ -117,6 +121,7 @@ namespace Seagull.Data.DataBuilder.Tests
             Assert.Equal("sp_rename [Old], [New]]]", SqlGenerator.GenerateRenameTableSql("Old", "New]"));
             Assert.Equal("IF (EXISTS (SELECT * FROM INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = N'O''Neil')) SELECT 1 ELSE SELECT 0",
                 SqlGenerator.GenerateTableExistsSql("O'Neil"));
+            Assert.Equal("WHERE [Name] IN ( N'O''Neil',N'Smith' )", SqlGenerator.WhereIn("[Name]", new[] { "O'Neil", "Smith" }));
             Assert.Equal("DEFAULT 0", SqlGenerator.UnParenthesizeName("(DEFAULT 0)"));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -129,7 +130,9 @@ namespace Seagull.Data.DataBuilder.SqlServer
                                columnName,
                                SqlKeyWords.In,
                                SqlKeyWords.OpenBrace,
-                               string.Join(SqlKeyWords.Comma, values),
+                               string.Join(SqlKeyWords.Comma, values.Select(value => value is string
+                                   ? SqlKeyWords.Unicopen + SqlKeyWords.Quote + EscapeQuotes(value) + SqlKeyWords.Quote
+                                   : Convert.ToString(value, CultureInfo.InvariantCulture))),
                                SqlKeyWords.CloseBrace);
         }
 
@@ -262,7 +265,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
 
                 indexBuilder.AppendFormat(
                     SqlKeyWords.CreateIndexFormat,
-                    ConstraintName("IDX", tableName, last.ColumnName),
+                    ConstraintName("IDX", tableName, EscapeBrackets(last.ColumnName)),
                     tableName,
                     primaryKeyConstraint.ToString());
             }
@@ -274,7 +277,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
 
                 foreach (var primaryKey in table.PrimaryKey)
                 {
-                    pkConstraint.AppendFormat("{0},", EscapeBrackets(primaryKey.ColumnName));
+                    pkConstraint.AppendFormat("[{0}],", EscapeBrackets(primaryKey.ColumnName));
                 }
 
                 pkConstraint.Remove(pkConstraint.Length - 1, 1);
