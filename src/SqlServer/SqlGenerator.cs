@@ -35,6 +35,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                 return null;
             }
 
+            _builder = _builder ?? new StringBuilder();
             _builder.Clear();
 
             _builder.AppendFormat("{0} ", SqlKeyWords.SelectCommand);
@@ -182,6 +183,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                         else if (flags.HasFlag(ColumnFlags.Numeric))
                         {
                             constraintBuilder.AppendFormat(
+                                CultureInfo.InvariantCulture,
                                 SqlKeyWords.DefaultConstraintFormat,
                                 tableName,
                                 ConstraintName("DF", tableName, columnName),
@@ -452,7 +454,8 @@ namespace Seagull.Data.DataBuilder.SqlServer
             return value?.ToString().Replace("'", "''");
         }
 
-        private static StringBuilder _builder = new StringBuilder();
+        [ThreadStatic]
+        private static StringBuilder _builder;
         private static Log _logger = new Log();
         [Flags]
         private enum ColumnFlags
