@@ -130,14 +130,15 @@ namespace Seagull.Data.DataBuilder.SqlServer {
 
       var logFileExists = File.Exists(logFilePath2);
       // For attach, the log file is listed only if it exists; without it, SQL Server tries to
-      // rebuild the log from the data file alone.
+      // rebuild the log from the data file alone. A new database is given the log file only when
+      // none is on disk there, since the server refuses to create over an existing file.
       if (forAttach) {
        if (logFileExists) {
         command.CommandText += string.Format(", (FILENAME = '{0}')", logFilePath2.Replace("'", "''"));
        }
        command.CommandText += " FOR ATTACH";
       }
-      else if (logFileExists) {
+      else if (!logFileExists) {
        command.CommandText += string.Format(" LOG ON (FILENAME = '{0}')", logFilePath2.Replace("'", "''"));
       }
       command.ExecuteNonQuery();
