@@ -240,8 +240,9 @@ namespace Seagull.Data.DataBuilder.SqlServer {
    }
    if (showOutput && Builder.Length > 0) { _eventLog.Info(Builder.ToString()); }
    // The wait comes after both streams are drained, so it mostly covers process exit after output
-   // ends; the process is neither killed nor disposed.
-   p.WaitForExit(20000);  // it will wait for a maximum this amount of milliseconds
+   // ends; a process still running then is killed, and the process is disposed.
+   if (!p.WaitForExit(20000)) { p.Kill(); }  // it will wait for a maximum this amount of milliseconds
+   p.Dispose();
   }
 
   #region Private methods
