@@ -36,6 +36,19 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void AFileThatCannotBeReadIsAskedOfTheServer()
+        {
+            string file = WriteSqlServerFile(TestFolder.Create(), "Parts.btdb", 782);
+
+            using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                var dbFile = new DataBuilderDatabaseFile(new DataBuilderDatabaseLocation(file));
+                var error = Assert.Throws<DataBuilderDatabaseException>(() => dbFile.DetermineState(false, OperationType.Open));
+                Assert.Equal(DataBuilderDatabaseErrorCode.ProviderError, error.ErrorCode);
+            }
+        }
+
+        [Fact]
         public void TheSqlServerSerializerReadsAnXmlFileAndFailsOnlyWhenClosingConnectsIt()
         {
             string file = Path.Combine(TestFolder.Create(), "Parts.btdb");

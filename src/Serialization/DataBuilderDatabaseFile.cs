@@ -316,7 +316,9 @@ namespace Seagull.Data.DataBuilder.Serialization
                         return; // we don't want to go to the server for a unknown file
                     }
                 }
-                if (State.IsLegacyFile == false)
+                // A file that could not be read is asked of the server too: it may be a legacy
+                // file the server holds, and if not, the access warning becomes a denial below.
+                if (State.IsLegacyFile == false && State.HasFileAccessWarning == false)
                 {
                     return;
                 }
