@@ -372,7 +372,7 @@ namespace Seagull.Data.DataBuilder.Serialization
 
                 // server 'database name' in use for a different file
                 State.IsDatabaseNameUsedElsewhere = true;
-                ReportStateError(FileSystemFileName);
+                ReportStateError(serverDb.Item2);
             }
             finally
             {
@@ -774,8 +774,8 @@ namespace Seagull.Data.DataBuilder.Serialization
         }
 
         /// <summary>
-        /// Throws for the first matching condition in the order below; for DatabaseNameInUse the
-        /// message stays null. The argument is not used.
+        /// Throws for the first matching condition in the order below; the argument names the file
+        /// that holds the database name.
         /// </summary>
         void ReportStateError(string inUseFileName)
         {
@@ -784,11 +784,12 @@ namespace Seagull.Data.DataBuilder.Serialization
             if (State.IsDatabaseNameUsedElsewhere)
             {
                 code = DataBuilderDatabaseErrorCode.DatabaseNameInUse;
+                message = String.Format(Resources.DatabaseNameInUseFormat, DatabaseName);
             }
             else if (State.DoesFileClash || State.IsFileNameUsedElsewhere)
             {
                 code = DataBuilderDatabaseErrorCode.FileNameInUse;
-                message = String.Format(Resources.DatabaseNameInUseFormat, DatabaseName);
+                message = Resources.FileNameInUseFormat;
             }
             else if (State.IsFileAccessDenied)
             {
@@ -811,7 +812,8 @@ namespace Seagull.Data.DataBuilder.Serialization
                 throw new DataBuilderDatabaseException(message, code)
                 {
                     DatabaseName = DatabaseName,
-                    FileSystemFileName = FileSystemFileName
+                    FileSystemFileName = FileSystemFileName,
+                    InUseFileName = inUseFileName
                 };
             }
         }
