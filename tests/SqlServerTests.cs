@@ -65,6 +65,19 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void StoreLeavesAnAttachedStreamOpenForItsOwner()
+        {
+            IDataBuilderDatabaseSerializer serializer =
+                DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.PlainXml);
+            var stream = new MemoryStream();
+            Assert.True(serializer.AttachStream(stream));
+            Assert.True(serializer.Store(new BtDataSet(), null));
+
+            stream.Position = 0;
+            Assert.True(serializer.Load(new BtDataSet()));
+        }
+
+        [Fact]
         public void OnlyVersion782AtTheBootPageMakesAFileLegacy()
         {
             string folder = TestFolder.Create();

@@ -512,9 +512,9 @@ namespace Seagull.Data.DataBuilder.Serialization
          {
             dataSet.AcceptChanges();  // Conform to what LyvyCore would do
             XmlWriterSettings settings = new XmlWriterSettings();
-            // The writer closes PersistentStream when it is disposed, so the stream cannot be used
-            // again after a store.
-            settings.CloseOutput = true;
+            // The writer closes PersistentStream when it is disposed, unless the stream was attached
+            // by the caller, who keeps it open.
+            settings.CloseOutput = !_streamWasAttached;
             // Characters that are invalid in XML are written without a check.
             settings.CheckCharacters = false;
             settings.Encoding = Encoding.UTF8;
