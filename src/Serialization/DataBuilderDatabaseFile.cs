@@ -316,7 +316,9 @@ namespace Seagull.Data.DataBuilder.Serialization
                         return; // we don't want to go to the server for a unknown file
                     }
                 }
-                if (State.IsLegacyFile == false)
+                // A file that could not be read is asked of the server too: it may be a legacy
+                // file the server holds, and if not, the access warning becomes a denial below.
+                if (State.IsLegacyFile == false && State.HasFileAccessWarning == false)
                 {
                     return;
                 }
@@ -370,7 +372,7 @@ namespace Seagull.Data.DataBuilder.Serialization
 
                 // server 'database name' in use for a different file
                 State.IsDatabaseNameUsedElsewhere = true;
-                ReportStateError(FileSystemFileName);
+                ReportStateError(serverDb.Item2);
             }
             finally
             {
@@ -772,8 +774,8 @@ namespace Seagull.Data.DataBuilder.Serialization
         }
 
         /// <summary>
-        /// Throws for the first matching condition in the order below; for DatabaseNameInUse the
-        /// message stays null. The argument is not used.
+        /// Throws for the first matching condition in the order below; the argument names the file
+        /// that holds the database name.
         /// </summary>
         void ReportStateError(string inUseFileName)
         {
@@ -782,11 +784,12 @@ namespace Seagull.Data.DataBuilder.Serialization
             if (State.IsDatabaseNameUsedElsewhere)
             {
                 code = DataBuilderDatabaseErrorCode.DatabaseNameInUse;
+                message = String.Format(Resources.DatabaseNameInUseFormat, DatabaseName);
             }
             else if (State.DoesFileClash || State.IsFileNameUsedElsewhere)
             {
                 code = DataBuilderDatabaseErrorCode.FileNameInUse;
-                message = String.Format(Resources.DatabaseNameInUseFormat, DatabaseName);
+                message = Resources.FileNameInUseFormat;
             }
             else if (State.IsFileAccessDenied)
             {
@@ -809,7 +812,8 @@ namespace Seagull.Data.DataBuilder.Serialization
                 throw new DataBuilderDatabaseException(message, code)
                 {
                     DatabaseName = DatabaseName,
-                    FileSystemFileName = FileSystemFileName
+                    FileSystemFileName = FileSystemFileName,
+                    InUseFileName = inUseFileName
                 };
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -34,6 +35,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                 return null;
             }
 
+            _builder = _builder ?? new StringBuilder();
             _builder.Clear();
 
             _builder.AppendFormat("{0} ", SqlKeyWords.SelectCommand);
@@ -129,7 +131,9 @@ namespace Seagull.Data.DataBuilder.SqlServer
                                columnName,
                                SqlKeyWords.In,
                                SqlKeyWords.OpenBrace,
-                               string.Join(SqlKeyWords.Comma, values),
+                               string.Join(SqlKeyWords.Comma, values.Select(value => value is string
+                                   ? SqlKeyWords.Unicopen + SqlKeyWords.Quote + EscapeQuotes(value) + SqlKeyWords.Quote
+                                   : Convert.ToString(value, CultureInfo.InvariantCulture))),
                                SqlKeyWords.CloseBrace);
         }
 
@@ -179,6 +183,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                         else if (flags.HasFlag(ColumnFlags.Numeric))
                         {
                             constraintBuilder.AppendFormat(
+                                CultureInfo.InvariantCulture,
                                 SqlKeyWords.DefaultConstraintFormat,
                                 tableName,
                                 ConstraintName("DF", tableName, columnName),
@@ -262,7 +267,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
 
                 indexBuilder.AppendFormat(
                     SqlKeyWords.CreateIndexFormat,
-                    ConstraintName("IDX", tableName, last.ColumnName),
+                    ConstraintName("IDX", tableName, EscapeBrackets(last.ColumnName)),
                     tableName,
                     primaryKeyConstraint.ToString());
             }
@@ -274,7 +279,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
 
                 foreach (var primaryKey in table.PrimaryKey)
                 {
-                    pkConstraint.AppendFormat("{0},", EscapeBrackets(primaryKey.ColumnName));
+                    pkConstraint.AppendFormat("[{0}],", EscapeBrackets(primaryKey.ColumnName));
                 }
 
                 pkConstraint.Remove(pkConstraint.Length - 1, 1);
@@ -449,7 +454,8 @@ namespace Seagull.Data.DataBuilder.SqlServer
             return value?.ToString().Replace("'", "''");
         }
 
-        private static StringBuilder _builder = new StringBuilder();
+        [ThreadStatic]
+        private static StringBuilder _builder;
         private static Log _logger = new Log();
         [Flags]
         private enum ColumnFlags
