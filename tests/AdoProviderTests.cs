@@ -204,5 +204,12 @@ namespace Seagull.Data.DataBuilder.Tests
             Assert.Throws<ArgumentException>(() => connection.GetSchema("Views"));
             Assert.Throws<ArgumentException>(() => connection.GetSchema("Columns", new[] { "Nope" }));
         }
+
+        [Fact]
+        public void ATransactionIsRefusedAsNotSupported()
+        {
+            DbConnection connection = OpenConnection(CreatePartsDatabase());
+            Assert.Throws<NotSupportedException>(() => connection.BeginTransaction());
+        }
     }
 }

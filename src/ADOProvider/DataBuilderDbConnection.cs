@@ -409,7 +409,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// </summary>
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            return BeginTransaction();
+            // Transactions are not supported; BeginTransaction would come back here.
+            throw new NotSupportedException();
         }
 
         /// <summary>
