@@ -107,6 +107,21 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void TopOverPartOfACompositeKeyKeepsRowsThatShareThatPart()
+        {
+            var dataSet = new BtDataSet();
+            var adapter = new BtDataSetAdapter(dataSet);
+            DataTable bins = adapter.CreateTable("Bins");
+            adapter.CreateColumn(new BtColumnProperties("Bins", "Row"));
+            adapter.CreateColumn(new BtColumnProperties("Bins", "Shelf"));
+            Assert.True(adapter.SetColumnPrimaryKeyState("Bins", "Row", true));
+            Assert.True(adapter.SetColumnPrimaryKeyState("Bins", "Shelf", true));
+            bins.Rows.Add("A", "1");
+            bins.Rows.Add("A", "2");
+            Assert.Equal(new[] { "Row", "A", "A" }, Query(new DataBuilderDbConnection(dataSet), "SELECT TOP 2 Row FROM Bins"));
+        }
+
+        [Fact]
         public void DistinctDropsDuplicateRowsInAFileAndInAnInMemoryDataSet()
         {
             DbConnection connection = OpenConnection(CreatePartsDatabase());

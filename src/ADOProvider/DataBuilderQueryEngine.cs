@@ -331,8 +331,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 Results = _sourceTables.First().Clone();
                 var unusedColumns = new List<DataColumn>();
                 var usedPrimaryKeys = new List<DataColumn>();
-                // Dropped columns must be removed from the primary key first. Only the key columns
-                // that are kept are reassigned before any column is removed.
+                // Dropped columns must be removed from the primary key first. A key that loses a
+                // column no longer makes the kept rows unique, so it is kept only whole.
                 foreach (DataColumn column in Results.Columns)
                 {
                     if (TypeOfQuery.HasFlag(QueryType.SubFields) && !_selectComponents.Fields.Any(f => f.ColumnName.Equals(column.ColumnName, StringComparison.OrdinalIgnoreCase)))
@@ -344,7 +344,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                         usedPrimaryKeys.Add(column);
                     }
                 }
-                Results.PrimaryKey = usedPrimaryKeys.ToArray();
+                Results.PrimaryKey = usedPrimaryKeys.Count == Results.PrimaryKey.Length ? usedPrimaryKeys.ToArray() : new DataColumn[0];
                 unusedColumns.ForEach(c => Results.Columns.Remove(c));
                 // The kept columns take the select-list order, the order of ToTable's output and
                 // of the ordinals in ResultsSchema.
