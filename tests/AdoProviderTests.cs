@@ -155,6 +155,24 @@ namespace Seagull.Data.DataBuilder.Tests
             }
         }
 
+        // A reader on the row whose Name is "Washer".
+        private static DbDataReader ReadWasher()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Name FROM Parts WHERE ID = 3";
+            DbDataReader reader = command.ExecuteReader();
+            Assert.True(reader.Read());
+            return reader;
+        }
+
+        [Fact]
+        public void GetCharsCopiesPartOfATextValue()
+        {
+            var buffer = new char[3];
+            Assert.Equal(3, ReadWasher().GetChars(0, 2, buffer, 0, 3));
+            Assert.Equal("she", new string(buffer));
+        }
+
         [Fact]
         public void TheDataAdapterFillsATableNamedAfterTheSource()
         {
