@@ -174,6 +174,14 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void GetCharsInChunksEndsWithZeroAtTheEndOfTheValue()
+        {
+            DbDataReader reader = ReadWasher();
+            var buffer = new char[3];
+            Assert.Equal(new long[] { 3, 3, 0 }, new long[] { 0, 3, 6 }.Select(offset => reader.GetChars(0, offset, buffer, 0, 3)));
+        }
+
+        [Fact]
         public void TheDataAdapterFillsATableNamedAfterTheSource()
         {
             var factory = new DataBuilderClientFactory();

@@ -702,9 +702,9 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 return 0;
             }
 
-            // Only offsets past the end are rejected; negative offsets are not checked here and
-            // would fail on the array access.
-            if (dataOffset >= source.Length)
+            // Only offsets past the end are rejected, so a read at the end gives 0; negative offsets
+            // are not checked here and would fail on the array access.
+            if (dataOffset > source.Length)
             {
                 throw new ArgumentException();
             }
