@@ -182,6 +182,12 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void GetCharsWithNoBufferGivesTheLengthOfTheValue()
+        {
+            Assert.Equal(6, ReadWasher().GetChars(0, 0, null, 0, 0));
+        }
+
+        [Fact]
         public void TheDataAdapterFillsATableNamedAfterTheSource()
         {
             var factory = new DataBuilderClientFactory();

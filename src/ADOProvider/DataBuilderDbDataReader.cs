@@ -688,11 +688,6 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <exception cref="ArgumentException"></exception>
         private long CopyTypedArray<T>(int ordinal, long dataOffset, T[] buffer, int bufferOffset, int length)
         {
-            if (buffer == null)
-            {
-                throw new ArgumentException();
-            }
-
             // Byte and char copies both expect the column to hold a whole array of that element
             // type, except that a text column gives its characters.
             var source = GetValue(ordinal) is string text && (object)text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
@@ -700,6 +695,12 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             {
                 // A null column value copies nothing and reports 0 instead of failing.
                 return 0;
+            }
+
+            // With no buffer, the length of the whole value is given.
+            if (buffer == null)
+            {
+                return source.Length;
             }
 
             // Only offsets past the end are rejected, so a read at the end gives 0; negative offsets
