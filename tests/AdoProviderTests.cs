@@ -203,6 +203,16 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void CopyResultsFillsATableOfAnotherName()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Name FROM Parts WHERE Qty = 3";
+            var copy = new DataTable("Copy");
+            Assert.Equal(2, ((DataBuilderDbDataReader)command.ExecuteReader()).CopyResults(copy));
+            Assert.Equal("Washer", copy.Rows[1]["Name"]);
+        }
+
+        [Fact]
         public void GetSchemaListsCollectionsTablesByUsageColumnsAndKeys()
         {
             DbConnection connection = OpenConnection(CreatePartsDatabase());

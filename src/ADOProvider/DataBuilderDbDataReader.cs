@@ -574,6 +574,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             dest.Clear();
             dest.Columns.Clear();
+            // ReadXml loads only a table of the same name.
+            dest.TableName = source.TableName;
 
             using (var ms = new MemoryStream())
             {
