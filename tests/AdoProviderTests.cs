@@ -232,6 +232,13 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void ColumnsRestrictedByATableNameAfterABlankValueCoverThatTableAlone()
+        {
+            DataTable columns = OpenConnection(CreatePartsDatabase()).GetSchema("Columns", new[] { "", "Parts" });
+            Assert.Equal(new[] { "Parts" }, columns.AsEnumerable().Select(r => r.Field<string>("TABLE_NAME")).Distinct());
+        }
+
+        [Fact]
         public void AJoinIsRefusedWithAnEmptyReader()
         {
             DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();

@@ -245,6 +245,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             }
 
             TableUsageTypes tableTypeRestriction = TableUsageTypes.All;
+            string? tableName = null;
 
             // For Columns and PrimaryKeys, the first non-blank value is the table name and must
             // exist in the data set. For Tables, restrictionValues[0] must parse as a
@@ -254,11 +255,11 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 if (collectionName.Equals(DataBuilderMetaDataConstants.ColumnsCollection, StringComparison.OrdinalIgnoreCase) ||
                     collectionName.Equals(DataBuilderMetaDataConstants.PrimaryKeysCollection, StringComparison.OrdinalIgnoreCase))
                 {
-                    string? tableName = restrictionValues.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
+                    tableName = restrictionValues.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
 
                     if (!_adapter!.ContainsTable(tableName))
                     {
-                        throw new ArgumentException(string.Format(Resources.ConnectionInvalidTableNameFormat, restrictionValues[0]));
+                        throw new ArgumentException(string.Format(Resources.ConnectionInvalidTableNameFormat, tableName));
                     }
                 }
                 else if (!Enum.TryParse<TableUsageTypes>(restrictionValues[0], out tableTypeRestriction))
@@ -274,11 +275,11 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             if (collectionName.Equals(DataBuilderMetaDataConstants.ColumnsCollection, StringComparison.OrdinalIgnoreCase))
             {
-                // The first restriction value is passed on as the table filter.
-                return DataBuilderDbMetaData.GetColumnsSchema(_adapter!, restrictionValues == null ? null : restrictionValues[0]);
+                // The table name found above is passed on as the table filter.
+                return DataBuilderDbMetaData.GetColumnsSchema(_adapter!, tableName);
             }
 
-            return DataBuilderDbMetaData.GetPrimaryKeysSchema(_adapter!, restrictionValues == null ? null : restrictionValues[0]);
+            return DataBuilderDbMetaData.GetPrimaryKeysSchema(_adapter!, tableName);
         }
 
         /// <summary>
