@@ -155,6 +155,18 @@ namespace Seagull.Data.DataBuilder.Tests
             }
         }
 
+        [Fact]
+        public void GetOrdinalRefusesANameNotInTheResult()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Qty, Name FROM Parts";
+            using (DbDataReader reader = command.ExecuteReader())
+            {
+                Assert.Equal(1, reader.GetOrdinal("name"));
+                Assert.Throws<IndexOutOfRangeException>(() => reader.GetOrdinal("ID"));
+            }
+        }
+
         // A reader on the row whose Name is "Washer".
         private static DbDataReader ReadWasher()
         {

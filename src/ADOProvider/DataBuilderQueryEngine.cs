@@ -142,7 +142,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             if (ResultsSchema == null) { throw new InvalidOperationException(Resources.DataReaderInvalidStateText); }
             return ResultsSchema.AsEnumerable()
                                 .Where(myRow => myRow.Field<String>(DataBuilderMetaDataConstants.ColumnNameColumn).Equals(columnName, StringComparison.OrdinalIgnoreCase))
-                                .Select(myRow => myRow.Field<int>(DataBuilderMetaDataConstants.ColumnOrdinalColumn)).FirstOrDefault();
+                                .Select(myRow => (int?)myRow.Field<int>(DataBuilderMetaDataConstants.ColumnOrdinalColumn)).FirstOrDefault()
+                                ?? throw new IndexOutOfRangeException(columnName);
         }
 
         public string GetColumnMame(int ordinal)
