@@ -282,6 +282,12 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void AConnectionStringNamingOnlyTheAttachedFileIsValid()
+        {
+            Assert.True(new DataBuilderDbConnectionStringBuilder("AttachDBFilename=Parts.btdb").IsConnectionStringValid());
+        }
+
+        [Fact]
         public void ATransactionIsRefusedAsNotSupported()
         {
             DbConnection connection = OpenConnection(CreatePartsDatabase());

@@ -94,9 +94,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             // An empty string returns false without setting the error code, so the code keeps its
             // earlier value.
             if (string.IsNullOrEmpty(ConnectionString)) { return false; }
-            // Only the Data Source key is checked, even though DataSource can be read from
-            // AttachDBFilename.
-            if (!ContainsKey(DataSourceKey)) { ConnectionStringErrorCode = DataBuilderDbConnectionStringErrorCode.DataSourceMissing; return false; }
+            // DataSource is read from either key, so either one makes the string valid.
+            if (!ContainsKey(DataSourceKey) && !ContainsKey(AttachDbFileNameKey)) { ConnectionStringErrorCode = DataBuilderDbConnectionStringErrorCode.DataSourceMissing; return false; }
             ConnectionStringErrorCode = DataBuilderDbConnectionStringErrorCode.None;
             return true;
         }
