@@ -239,9 +239,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             outputTable.AcceptChanges();
 
-            // Returns the table's total row count, which includes rows already there before the
-            // call.
-            return outputTable.Rows.Count;
+            // Returns the number of rows added by this call.
+            return resultCount;
         }
     }
 }
