@@ -250,7 +250,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             // For Columns and PrimaryKeys, the first non-blank value is the table name and must
             // exist in the data set. For Tables, restrictionValues[0] must parse as a
             // TableUsageTypes name.
-            if (restrictionValues != null)
+            if (restrictionValues?.Length > 0)
             {
                 if (collectionName.Equals(DataBuilderMetaDataConstants.ColumnsCollection, StringComparison.OrdinalIgnoreCase) ||
                     collectionName.Equals(DataBuilderMetaDataConstants.PrimaryKeysCollection, StringComparison.OrdinalIgnoreCase))
