@@ -319,7 +319,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 }
 
                 // Each open of a file connection gets a fresh, empty data set to receive the
-                // schema.
+                // schema; the adapter of an earlier open is released.
+                _adapter?.Dispose();
                 _adapter = new BtDataSetAdapter(new BtDataSet());
 
                 if (_fileSerializer == null)
