@@ -336,7 +336,16 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 {
                     // Only the schema is read here. Row data is loaded one table at a time by
                     // LoadTable when a command runs.
-                    _adapter.LoadSchema(_fileSerializer);
+                    try
+                    {
+                        _adapter.LoadSchema(_fileSerializer);
+                    }
+                    catch
+                    {
+                        // State stays Closed, so Close would not release the file: release it here.
+                        _fileSerializer.Close();
+                        throw;
+                    }
 
                     _state = ConnectionState.Open;
                 }
