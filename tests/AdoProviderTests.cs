@@ -107,6 +107,21 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void TopOverPartOfACompositeKeyKeepsRowsThatShareThatPart()
+        {
+            var dataSet = new BtDataSet();
+            var adapter = new BtDataSetAdapter(dataSet);
+            DataTable bins = adapter.CreateTable("Bins");
+            adapter.CreateColumn(new BtColumnProperties("Bins", "Row"));
+            adapter.CreateColumn(new BtColumnProperties("Bins", "Shelf"));
+            Assert.True(adapter.SetColumnPrimaryKeyState("Bins", "Row", true));
+            Assert.True(adapter.SetColumnPrimaryKeyState("Bins", "Shelf", true));
+            bins.Rows.Add("A", "1");
+            bins.Rows.Add("A", "2");
+            Assert.Equal(new[] { "Row", "A", "A" }, Query(new DataBuilderDbConnection(dataSet), "SELECT TOP 2 Row FROM Bins"));
+        }
+
+        [Fact]
         public void DistinctDropsDuplicateRowsInAFileAndInAnInMemoryDataSet()
         {
             DbConnection connection = OpenConnection(CreatePartsDatabase());
@@ -141,6 +156,50 @@ namespace Seagull.Data.DataBuilder.Tests
         }
 
         [Fact]
+        public void GetOrdinalRefusesANameNotInTheResult()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Qty, Name FROM Parts";
+            using (DbDataReader reader = command.ExecuteReader())
+            {
+                Assert.Equal(1, reader.GetOrdinal("name"));
+                Assert.Throws<IndexOutOfRangeException>(() => reader.GetOrdinal("ID"));
+            }
+        }
+
+        // A reader on the row whose Name is "Washer".
+        private static DbDataReader ReadWasher()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Name FROM Parts WHERE ID = 3";
+            DbDataReader reader = command.ExecuteReader();
+            Assert.True(reader.Read());
+            return reader;
+        }
+
+        [Fact]
+        public void GetCharsCopiesPartOfATextValue()
+        {
+            var buffer = new char[3];
+            Assert.Equal(3, ReadWasher().GetChars(0, 2, buffer, 0, 3));
+            Assert.Equal("she", new string(buffer));
+        }
+
+        [Fact]
+        public void GetCharsInChunksEndsWithZeroAtTheEndOfTheValue()
+        {
+            DbDataReader reader = ReadWasher();
+            var buffer = new char[3];
+            Assert.Equal(new long[] { 3, 3, 0 }, new long[] { 0, 3, 6 }.Select(offset => reader.GetChars(0, offset, buffer, 0, 3)));
+        }
+
+        [Fact]
+        public void GetCharsWithNoBufferGivesTheLengthOfTheValue()
+        {
+            Assert.Equal(6, ReadWasher().GetChars(0, 0, null, 0, 0));
+        }
+
+        [Fact]
         public void TheDataAdapterFillsATableNamedAfterTheSource()
         {
             var factory = new DataBuilderClientFactory();
@@ -153,6 +212,16 @@ namespace Seagull.Data.DataBuilder.Tests
             DataTable parts = dataSet.Tables["Parts"];
             Assert.Equal(new[] { "ID", "Name" }, parts.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new object[] { 3, "Washer" }, parts.Rows[1].ItemArray);
+        }
+
+        [Fact]
+        public void CopyResultsFillsATableOfAnotherName()
+        {
+            DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
+            command.CommandText = "SELECT Name FROM Parts WHERE Qty = 3";
+            var copy = new DataTable("Copy");
+            Assert.Equal(2, ((DataBuilderDbDataReader)command.ExecuteReader()).CopyResults(copy));
+            Assert.Equal("Washer", copy.Rows[1]["Name"]);
         }
 
         [Fact]
@@ -172,6 +241,13 @@ namespace Seagull.Data.DataBuilder.Tests
                 columns.AsEnumerable().Select(r => r["ColumnName"] + ":" + r["DataTypeName"] + ":" + r["IsKey"]));
             Assert.Equal(new[] { "ID" },
                 connection.GetSchema("PrimaryKeys", new[] { "Parts" }).AsEnumerable().Select(r => r.Field<string>("ColumnName")));
+        }
+
+        [Fact]
+        public void ColumnsRestrictedByATableNameAfterABlankValueCoverThatTableAlone()
+        {
+            DataTable columns = OpenConnection(CreatePartsDatabase()).GetSchema("Columns", new[] { "", "Parts" });
+            Assert.Equal(new[] { "Parts" }, columns.AsEnumerable().Select(r => r.Field<string>("TABLE_NAME")).Distinct());
         }
 
         [Fact]
@@ -203,6 +279,19 @@ namespace Seagull.Data.DataBuilder.Tests
             Assert.Throws<InvalidOperationException>(() => command.ExecuteReader());
             Assert.Throws<ArgumentException>(() => connection.GetSchema("Views"));
             Assert.Throws<ArgumentException>(() => connection.GetSchema("Columns", new[] { "Nope" }));
+        }
+
+        [Fact]
+        public void AConnectionStringNamingOnlyTheAttachedFileIsValid()
+        {
+            Assert.True(new DataBuilderDbConnectionStringBuilder("AttachDBFilename=Parts.btdb").IsConnectionStringValid());
+        }
+
+        [Fact]
+        public void ATransactionIsRefusedAsNotSupported()
+        {
+            DbConnection connection = OpenConnection(CreatePartsDatabase());
+            Assert.Throws<NotSupportedException>(() => connection.BeginTransaction());
         }
     }
 }

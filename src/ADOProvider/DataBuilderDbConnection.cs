@@ -245,20 +245,21 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             }
 
             TableUsageTypes tableTypeRestriction = TableUsageTypes.All;
+            string? tableName = null;
 
             // For Columns and PrimaryKeys, the first non-blank value is the table name and must
             // exist in the data set. For Tables, restrictionValues[0] must parse as a
             // TableUsageTypes name.
-            if (restrictionValues != null)
+            if (restrictionValues?.Length > 0)
             {
                 if (collectionName.Equals(DataBuilderMetaDataConstants.ColumnsCollection, StringComparison.OrdinalIgnoreCase) ||
                     collectionName.Equals(DataBuilderMetaDataConstants.PrimaryKeysCollection, StringComparison.OrdinalIgnoreCase))
                 {
-                    string? tableName = restrictionValues.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
+                    tableName = restrictionValues.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x));
 
                     if (!_adapter!.ContainsTable(tableName))
                     {
-                        throw new ArgumentException(string.Format(Resources.ConnectionInvalidTableNameFormat, restrictionValues[0]));
+                        throw new ArgumentException(string.Format(Resources.ConnectionInvalidTableNameFormat, tableName));
                     }
                 }
                 else if (!Enum.TryParse<TableUsageTypes>(restrictionValues[0], out tableTypeRestriction))
@@ -274,11 +275,11 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             if (collectionName.Equals(DataBuilderMetaDataConstants.ColumnsCollection, StringComparison.OrdinalIgnoreCase))
             {
-                // The first restriction value is passed on as the table filter.
-                return DataBuilderDbMetaData.GetColumnsSchema(_adapter!, restrictionValues == null ? null : restrictionValues[0]);
+                // The table name found above is passed on as the table filter.
+                return DataBuilderDbMetaData.GetColumnsSchema(_adapter!, tableName);
             }
 
-            return DataBuilderDbMetaData.GetPrimaryKeysSchema(_adapter!, restrictionValues == null ? null : restrictionValues[0]);
+            return DataBuilderDbMetaData.GetPrimaryKeysSchema(_adapter!, tableName);
         }
 
         /// <summary>
@@ -318,7 +319,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 }
 
                 // Each open of a file connection gets a fresh, empty data set to receive the
-                // schema.
+                // schema; the adapter of an earlier open is released.
+                _adapter?.Dispose();
                 _adapter = new BtDataSetAdapter(new BtDataSet());
 
                 if (_fileSerializer == null)
@@ -334,7 +336,16 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 {
                     // Only the schema is read here. Row data is loaded one table at a time by
                     // LoadTable when a command runs.
-                    _adapter.LoadSchema(_fileSerializer);
+                    try
+                    {
+                        _adapter.LoadSchema(_fileSerializer);
+                    }
+                    catch
+                    {
+                        // State stays Closed, so Close would not release the file: release it here.
+                        _fileSerializer.Close();
+                        throw;
+                    }
 
                     _state = ConnectionState.Open;
                 }
@@ -409,7 +420,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// </summary>
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            return BeginTransaction();
+            // Transactions are not supported; BeginTransaction would come back here.
+            throw new NotSupportedException();
         }
 
         /// <summary>

@@ -574,6 +574,8 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             dest.Clear();
             dest.Columns.Clear();
+            // ReadXml loads only a table of the same name.
+            dest.TableName = source.TableName;
 
             using (var ms = new MemoryStream())
             {
@@ -688,23 +690,24 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <exception cref="ArgumentException"></exception>
         private long CopyTypedArray<T>(int ordinal, long dataOffset, T[] buffer, int bufferOffset, int length)
         {
-            if (buffer == null)
-            {
-                throw new ArgumentException();
-            }
-
             // Byte and char copies both expect the column to hold a whole array of that element
-            // type.
-            var source = GetTypedValue<T[]>(ordinal);
+            // type, except that a text column gives its characters.
+            var source = GetValue(ordinal) is string text && (object)text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
             if (source == null)
             {
                 // A null column value copies nothing and reports 0 instead of failing.
                 return 0;
             }
 
-            // Only offsets past the end are rejected; negative offsets are not checked here and
-            // would fail on the array access.
-            if (dataOffset >= source.Length)
+            // With no buffer, the length of the whole value is given.
+            if (buffer == null)
+            {
+                return source.Length;
+            }
+
+            // Only offsets past the end are rejected, so a read at the end gives 0; negative offsets
+            // are not checked here and would fail on the array access.
+            if (dataOffset > source.Length)
             {
                 throw new ArgumentException();
             }
