@@ -167,36 +167,21 @@ namespace Seagull.Data.DataBuilder.Tests
             }
         }
 
-        // A reader on the row whose Name is "Washer".
-        private static DbDataReader ReadWasher()
+        [Fact]
+        public void GetCharsReadsATextValueInChunksAndGivesItsLength()
         {
             DbCommand command = OpenConnection(CreatePartsDatabase()).CreateCommand();
             command.CommandText = "SELECT Name FROM Parts WHERE ID = 3";
-            DbDataReader reader = command.ExecuteReader();
-            Assert.True(reader.Read());
-            return reader;
-        }
-
-        [Fact]
-        public void GetCharsCopiesPartOfATextValue()
-        {
-            var buffer = new char[3];
-            Assert.Equal(3, ReadWasher().GetChars(0, 2, buffer, 0, 3));
-            Assert.Equal("she", new string(buffer));
-        }
-
-        [Fact]
-        public void GetCharsInChunksEndsWithZeroAtTheEndOfTheValue()
-        {
-            DbDataReader reader = ReadWasher();
-            var buffer = new char[3];
-            Assert.Equal(new long[] { 3, 3, 0 }, new long[] { 0, 3, 6 }.Select(offset => reader.GetChars(0, offset, buffer, 0, 3)));
-        }
-
-        [Fact]
-        public void GetCharsWithNoBufferGivesTheLengthOfTheValue()
-        {
-            Assert.Equal(6, ReadWasher().GetChars(0, 0, null, 0, 0));
+            using (DbDataReader reader = command.ExecuteReader())
+            {
+                Assert.True(reader.Read());
+                var buffer = new char[3];
+                Assert.Equal(3, reader.GetChars(0, 2, buffer, 0, 3));
+                Assert.Equal("she", new string(buffer));
+                // Chunks end with 0 at the end of the value; no buffer gives the value's length.
+                Assert.Equal(new long[] { 3, 3, 0 }, new long[] { 0, 3, 6 }.Select(offset => reader.GetChars(0, offset, buffer, 0, 3)));
+                Assert.Equal(6, reader.GetChars(0, 0, null, 0, 0));
+            }
         }
 
         [Fact]
