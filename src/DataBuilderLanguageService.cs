@@ -127,7 +127,7 @@ namespace Seagull.Data.DataBuilder
 
             // Recents are rebuilt after the list because they are matched against the new items by
             // Name; those not stored yet are matched too, so no recent keeps an item of the old list.
-            _recentlyUsed = _recentlyUsed.Select(r => _languages.FirstOrDefault(l => l.Name == r.Name)).Where(l => l != null).ToList();
+            ExtractRecentLanguagesFromCsv(GetRecentLanguagesAsCsv());
             LoadRecentlyUsedLanguages();
         }
 
