@@ -611,18 +611,18 @@ namespace Seagull.Data.DataBuilder
 				SetColumnPrimaryKeyState(tableName, columnName, false);
 
 			DataColumn column = parent.Columns[columnName];
-			List<Constraint> absthisshit = new List<Constraint>();
+			List<Constraint> uniqueConstraints = new List<Constraint>();
 		
 			foreach (Constraint con in parent.Constraints)
 			{
 				if (!(con is UniqueConstraint uniqueConstraint))
 					continue;
 				if (uniqueConstraint.Columns.Contains(column))
-					absthisshit.Add(con);
+					uniqueConstraints.Add(con);
 			}
 			// Constraints are removed after the loop because changing the constraint collection
 			// while enumerating it would throw.
-			absthisshit.ForEach(rem =>
+			uniqueConstraints.ForEach(rem =>
 				parent.Constraints.Remove(rem));
 
 			parent.Columns.Remove(column);
