@@ -1983,8 +1983,8 @@ namespace Seagull.Data.DataBuilder
 					break;
 				case ColumnPropertyName.Values:
 					// A list of values is stored joined with semicolons, for example a;b;c.
-					if (value != null && value is List<string> @interface)
-						tempValue = string.Join(";", @interface);
+					if (value != null && value is List<string> valueList)
+						tempValue = string.Join(";", valueList);
 					break;
 			}
 			row[property.ToString()] = tempValue;
