@@ -1034,9 +1034,8 @@ namespace Seagull.Data.DataBuilder
 						else // <- error most likely results here
 							destination.ImportRow(row);
 					}
-					catch (ArgumentException ae)
+					catch (ArgumentException)
 					{
-						string s = ae.Message;
 						// because of change in field type, error occurred with this ImportRow command, try manual version
 						if (isAutoNumber)
 							autoValue = column.AutoIncrementSeed + (n * column.AutoIncrementStep);
@@ -1330,8 +1329,7 @@ namespace Seagull.Data.DataBuilder
 			{
 				// Marking the first table-properties row as modified makes HasChanges report true
 				// again. An empty table throws here, and that is swallowed.
-				var test = _dataSet._BARTENDER_TableProperties.Rows[0];
-				test?.SetModified();
+				_dataSet._BARTENDER_TableProperties.Rows[0]?.SetModified();
 			}
 			catch { /* do nothing */ }
 		}
