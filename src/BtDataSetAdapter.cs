@@ -1402,7 +1402,7 @@ namespace Seagull.Data.DataBuilder
 
 			// The tables are collected before any are moved, because removing a table from the
 			// source collection while enumerating it would throw.
-			List<DataTable> backUpTables = new List<DataTable>();
+			List<DataTable> tablesToImport = new List<DataTable>();
 
 			foreach (DataTable dt in aDataSet.Tables)
 			{
@@ -1416,10 +1416,10 @@ namespace Seagull.Data.DataBuilder
 						dc.ColumnName = dc.Caption;
 					}
 				}
-				backUpTables.Add(dt);
+				tablesToImport.Add(dt);
 			}
 
-			foreach (DataTable dt in backUpTables)
+			foreach (DataTable dt in tablesToImport)
 			{
 				if (ContainsTable(dt.TableName))
 				{
@@ -2613,12 +2613,12 @@ namespace Seagull.Data.DataBuilder
 				c.ColumnName.Equals(language, StringComparison.OrdinalIgnoreCase)))
 			{
 				// Get the ordinal of the last non-common column so we can set our new one down against the right direction
-				int workspaceOrdinal =
+				int lastLanguageOrdinal =
 					table.MaxOrdinal(c => !IsCommonColumn(c.ColumnName));
 				DataColumn newColumn = new DataColumn(language, typeof(string));
 				newColumn.Caption = translatedLanguage;
 				table.Columns.Add(newColumn);
-				newColumn.SetOrdinal(workspaceOrdinal + 1);
+				newColumn.SetOrdinal(lastLanguageOrdinal + 1);
 			}
 
 			// create and add new row
