@@ -123,15 +123,13 @@ namespace Seagull.Data.DataBuilder
 					return null;
 				}
 				
-				DataSet syncDataSet = btDataSet;
-				
-				syncDataSet.RemotingFormat = SerializationFormat.Binary;
+				btDataSet.RemotingFormat = SerializationFormat.Binary;
 
-				BinaryFormatter binaryBinder = new BinaryFormatter();
+				BinaryFormatter formatter = new BinaryFormatter();
 				
 				using (MemoryStream serializationStream = new MemoryStream())
 				{
-					binaryBinder.Serialize(serializationStream, syncDataSet);
+					formatter.Serialize(serializationStream, btDataSet);
 					
 					return serializationStream.ToArray();
 				}
