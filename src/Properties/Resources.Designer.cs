@@ -170,9 +170,9 @@ namespace Seagull.Data.DataBuilder.Properties {
         /// <summary>
         ///   Looks up a localized string similar to File not found.
         /// </summary>
-        internal static string DatabaseErrorFileNotFond {
+        internal static string DatabaseErrorFileNotFound {
             get {
-                return ResourceManager.GetString("DatabaseErrorFileNotFond", resourceCulture);
+                return ResourceManager.GetString("DatabaseErrorFileNotFound", resourceCulture);
             }
         }
         

@@ -799,7 +799,7 @@ namespace Seagull.Data.DataBuilder.Serialization
             else if (State.DoesFileExist == false)
             {
                 code = DataBuilderDatabaseErrorCode.DatabaseDoesNotExist;
-                message = String.Format(Resources.DatabaseErrorFileNotFond, FileSystemFileName);
+                message = String.Format(Resources.DatabaseErrorFileNotFound, FileSystemFileName);
             }
             else if (State.IsDataBuilderFile == false)
             {
