@@ -108,14 +108,14 @@ namespace Seagull.Data.DataBuilder
                 return false;
             }
 
-            var otherProcesses =
+            var processNames =
                 Process.GetProcesses().Select(p => p.ProcessName.ToLowerInvariant()).ToList();
 
             // The name checks use lower case and substring tests, so any process name containing
             // "databuilder" counts as the DataBuilder host.
             if (currentProcess.ProcessName.ToLowerInvariant().Contains(DataBuilderName))
             {
-                if (otherProcesses.Contains(BarTenderName))
+                if (processNames.Contains(BarTenderName))
                 {
                     // Running an art module - in BarTender built in DataBuilderDevDlg
                     return false;
@@ -123,13 +123,13 @@ namespace Seagull.Data.DataBuilder
 
                 // The Count is taken over all process names, including this one. A result below 2
                 // means no other DataBuilder process is running.
-                return otherProcesses.Count(n => n.Equals(DataBuilderName, StringComparison.InvariantCultureIgnoreCase)) < 2;
+                return processNames.Count(n => n.Equals(DataBuilderName, StringComparison.InvariantCultureIgnoreCase)) < 2;
             }
 
             // In any other host, detaching is allowed only when no DataBuilder process is running
             // and fewer than two processes share this process name.
-            return !otherProcesses.Contains(DataBuilderName) &&
-                   otherProcesses.Count(
+            return !processNames.Contains(DataBuilderName) &&
+                   processNames.Count(
                        n => n.Equals(currentProcess.ProcessName, StringComparison.InvariantCultureIgnoreCase)) < 2;
         }
 
