@@ -164,7 +164,7 @@ namespace Seagull.Data.DataBuilder
             // On invalid input the instance is left with a null Adapter and an unparsed location.
             // Members that check Adapter for null then report false, while the others throw.
             if ((DataBuilderDatabaseService.Instance.CurrentOwnerId == IntPtr.Zero)
-                    || string.IsNullOrWhiteSpace(fileOrDatabaseName) || string.IsNullOrWhiteSpace(fileOrDatabaseName)
+                    || string.IsNullOrWhiteSpace(fileOrDatabaseName)
                     || (dataSet == null))
             {
                 _logger.Assert(false, "invalid parameter");
