@@ -362,7 +362,7 @@ namespace Seagull.Data.DataBuilder
         {
             using (var serializer = DataBuilderSerializerFactory.Instance.CreateSerializer(DataBuilderSerializerType.Unknown))
             {
-                // Opens without prefetching the schema, since only names and types are needed.
+                // Opens for shared reading, since only names and types are needed.
                 // Returns null when the file cannot be opened.
                 if (serializer.OpenInput(_databaseLocation, exclusive: false))
                 { return serializer.ListTables(); }
