@@ -132,7 +132,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                                SqlKeyWords.In,
                                SqlKeyWords.OpenBrace,
                                string.Join(SqlKeyWords.Comma, values.Select(value => value is string
-                                   ? SqlKeyWords.Unicopen + SqlKeyWords.Quote + EscapeQuotes(value) + SqlKeyWords.Quote
+                                   ? SqlKeyWords.UnicodePrefix + SqlKeyWords.Quote + EscapeQuotes(value) + SqlKeyWords.Quote
                                    : Convert.ToString(value, CultureInfo.InvariantCulture))),
                                SqlKeyWords.CloseBrace);
         }
@@ -473,7 +473,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
         #region static fields
 
         public static readonly string Quote = "'";
-        public static readonly string Unicopen = "N";
+        public static readonly string UnicodePrefix = "N";
         public static readonly string DeleteCommand = "DELETE FROM";
         public static readonly string InsertCommand = "INSERT INTO";
         public static readonly string SelectCommand = "SELECT";
