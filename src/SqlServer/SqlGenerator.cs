@@ -430,7 +430,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
                     }
                     else
                     {
-                        columnSql.AppendFormat($" nvarchar({"max"})");
+                        columnSql.AppendFormat(" nvarchar(max)");
                     }
 
                     break;
