@@ -125,21 +125,21 @@ namespace Seagull.Data.DataBuilder.SqlServer {
 
       // With no log path given, the log defaults to "<external name>_log.ldf" beside the data
       // file, so the check below looks there.
-      var logFilePath2 = string.IsNullOrWhiteSpace(logFilePath) ?
+      var actualLogFilePath = string.IsNullOrWhiteSpace(logFilePath) ?
        StandardDbLogFileName(databaseName, Path.GetDirectoryName(dbFilePath)) : logFilePath;
 
-      var logFileExists = File.Exists(logFilePath2);
+      var logFileExists = File.Exists(actualLogFilePath);
       // For attach, the log file is listed only if it exists; without it, SQL Server tries to
       // rebuild the log from the data file alone. A new database is given the log file only when
       // none is on disk there, since the server refuses to create over an existing file.
       if (forAttach) {
        if (logFileExists) {
-        command.CommandText += string.Format(", (FILENAME = '{0}')", logFilePath2.Replace("'", "''"));
+        command.CommandText += string.Format(", (FILENAME = '{0}')", actualLogFilePath.Replace("'", "''"));
        }
        command.CommandText += " FOR ATTACH";
       }
       else if (!logFileExists) {
-       command.CommandText += string.Format(" LOG ON (FILENAME = '{0}')", logFilePath2.Replace("'", "''"));
+       command.CommandText += string.Format(" LOG ON (FILENAME = '{0}')", actualLogFilePath.Replace("'", "''"));
       }
       command.ExecuteNonQuery();
      }
@@ -371,12 +371,12 @@ namespace Seagull.Data.DataBuilder.SqlServer {
        // An empty result set returns null at once, just as an empty filtered list does at the end.
        if (adp.Fill(dtData) <= 0) { return null; }
        foreach (DataRow row in dtData.Rows) {
-        var valueDb = row[valueDBName];
-        if (valueDb == null || valueDb == DBNull.Value) { continue; }
-        var db = valueDb.ToString();
+        var value = row[valueDBName];
+        if (value == null || value == DBNull.Value) { continue; }
+        var db = value.ToString();
         string path = null;
-        valueDb = row[valueFileName];
-        if (valueDb != null || valueDb != DBNull.Value) { path = valueDb.ToString(); }
+        value = row[valueFileName];
+        if (value != null || value != DBNull.Value) { path = value.ToString(); }
         if (string.IsNullOrWhiteSpace(db) || string.IsNullOrWhiteSpace(path)) { continue; }
         // Entries whose file no longer exists on disk are left out, so only databases with files
         // still present are listed.
@@ -570,9 +570,9 @@ namespace Seagull.Data.DataBuilder.SqlServer {
    // A name that fails validation is tried again in its SqlNameOf form, and only fails if both
    // forms are invalid.
    if (!DatabaseNameValidator.IsValid(databaseName)) {
-    var databaseName2 = SqlDatabase.SqlNameOf(databaseName);
-    if (!DatabaseNameValidator.IsValid(databaseName2)) {
-     _logger.Assert(false, "{0}: Invalid Database Name", databaseName2);
+    var sqlDatabaseName = SqlDatabase.SqlNameOf(databaseName);
+    if (!DatabaseNameValidator.IsValid(sqlDatabaseName)) {
+     _logger.Assert(false, "{0}: Invalid Database Name", sqlDatabaseName);
      throw new DataBuilderDatabaseException(string.Format(Seagull.Data.DataBuilder.Properties.Resources.DatabaseNameErrorFormat,
       databaseName), DataBuilderDatabaseErrorCode.InvalidDatabaseName);
     }
