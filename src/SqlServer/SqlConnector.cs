@@ -164,7 +164,7 @@ namespace Seagull.Data.DataBuilder.SqlServer
             if (!ErrorCheck(tableName))
                 return null;
             var theDataSet = new BtDataSet();
-            // Step 1: set up the query
+            // set up the query
             try
             {
                 using (var cs = new SqlConnector(Server, DatabaseName))
