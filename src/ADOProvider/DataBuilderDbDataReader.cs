@@ -416,7 +416,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <returns></returns>
         public override String GetName(Int32 ordinal)
         {
-            return _queryEngine.GetColumnMame(ordinal); ;
+            return _queryEngine.GetColumnName(ordinal);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <returns></returns>
         public override int GetOrdinal(string name)
         {
-            return _queryEngine.GetOrdinal(name); ;
+            return _queryEngine.GetOrdinal(name);
         }
 
         /// <summary>

@@ -146,7 +146,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                                 ?? throw new IndexOutOfRangeException(columnName);
         }
 
-        public string GetColumnMame(int ordinal)
+        public string GetColumnName(int ordinal)
         {
             if (ResultsSchema == null) { throw new InvalidOperationException(Resources.DataReaderInvalidStateText); }
             if (ordinal < 0 || ordinal >= ResultsSchema.Rows.Count) { throw new IndexOutOfRangeException(); }
