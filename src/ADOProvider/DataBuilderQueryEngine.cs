@@ -324,7 +324,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             if (SchemaOnly) { return; }
             // DataView.ToTable removes duplicate rows when its first argument is true, so this is
             // true only when duplicates are not allowed.
-            bool duplicates = !_selectComponents.AllowDuplicates;
+            bool distinct = !_selectComponents.AllowDuplicates;
             if (_topCount > 0)
             {
                 // For TOP N, the result is built from a clone with matching columns, and then at
@@ -351,14 +351,14 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 // of the ordinals in ResultsSchema.
                 for (int i = 0; i < _selectComponents.Fields.Count; i++) { Results.Columns[_selectComponents.Fields[i].ColumnName].SetOrdinal(i); }
                 // Unfortunately, the specification does not show a way to set a fast top N number, so we'll use LINQ to set it.
-                foreach (var row in _resultsView.ToTable(duplicates, _selectComponents.Fields.Select(f => f.ColumnName).ToArray()).AsEnumerable().Take(_topCount))
+                foreach (var row in _resultsView.ToTable(distinct, _selectComponents.Fields.Select(f => f.ColumnName).ToArray()).AsEnumerable().Take(_topCount))
                 {
                     Results.Rows.Add(row.ItemArray);
                 }
             }
             else
             {
-                Results = _resultsView.ToTable(duplicates, _selectComponents.Fields.Select(f => f.ColumnName).ToArray());
+                Results = _resultsView.ToTable(distinct, _selectComponents.Fields.Select(f => f.ColumnName).ToArray());
             }
         }
         #endregion
