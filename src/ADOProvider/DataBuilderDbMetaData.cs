@@ -75,21 +75,21 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             // Tables are read from the data set's own table-properties table, not from its Tables
             // collection.
-            var infoches = from info in aDataSet._BARTENDER_TableProperties.AsEnumerable()
-                           select new
-                           {
-                               Name = info.TableName,
-                               TableType = info.IsNull(BtDataSet.TableUsageTypeColumn) ? TableUsageTypes.User.ToString() : ((TableUsageTypes)info.TableUsageType).ToString()
-                           };
+            var tableInfos = from info in aDataSet._BARTENDER_TableProperties.AsEnumerable()
+                             select new
+                             {
+                                 Name = info.TableName,
+                                 TableType = info.IsNull(BtDataSet.TableUsageTypeColumn) ? TableUsageTypes.User.ToString() : ((TableUsageTypes)info.TableUsageType).ToString()
+                             };
 
             if (tableType != TableUsageTypes.All)
             {
                 // Filtering compares the enum's text case-insensitively, so it matches the names
                 // produced above.
-                infoches = infoches.Where(ti => ti.TableType.Equals(tableType.ToString(), StringComparison.OrdinalIgnoreCase));
+                tableInfos = tableInfos.Where(ti => ti.TableType.Equals(tableType.ToString(), StringComparison.OrdinalIgnoreCase));
             }
 
-            foreach (var info in infoches)
+            foreach (var info in tableInfos)
             {
                 resultsTable.Rows.Add(info.Name, info.TableType);
             }
