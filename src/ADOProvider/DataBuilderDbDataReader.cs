@@ -396,7 +396,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         {
             // A null column type gives a null name, which GetString then compares safely against
             // "DateTime".
-            return _queryEngine.GetColumnType(ordinal)?.Name ?? null;
+            return _queryEngine.GetColumnType(ordinal)?.Name;
         }
 
         /// <summary>
@@ -521,9 +521,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 throw new ArgumentNullException(Resources.DataReaderNoResults);
             }
 
-            // The engine has already been checked above, so the null-conditional here never
-            // changes the outcome.
-            CopyTableSchema(_queryEngine?.Results, resultsOutput);
+            CopyTableSchema(_queryEngine.Results, resultsOutput);
         }
 
         /// <summary>
@@ -630,7 +628,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 {
                     // Each element is the raw value array of the current row; it is null when no
                     // row is current even though results exist.
-                    return _queryEngine.CurrentResult?.ItemArray ?? null;
+                    return _queryEngine.CurrentResult?.ItemArray;
                 }
 
                 // Guarding against 'index out of bounds', this is not part of the DataReader class
