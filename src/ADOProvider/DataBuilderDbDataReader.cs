@@ -690,7 +690,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         {
             // Byte and char copies both expect the column to hold a whole array of that element
             // type, except that a text column gives its characters.
-            var source = GetValue(ordinal) is string text && (object)text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
+            var source = GetValue(ordinal) is string text && text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
             if (source == null)
             {
                 // A null column value copies nothing and reports 0 instead of failing.
