@@ -47,9 +47,9 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             {
                 // Only this provider's connection is taken. Any other type, including null, is
                 // reported and the earlier connection is kept.
-                if (value is DataBuilderDbConnection projConn)
+                if (value is DataBuilderDbConnection dataBuilderConnection)
                 {
-                    _connection = projConn;
+                    _connection = dataBuilderConnection;
                 }
                 else
                 {

@@ -63,9 +63,9 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             using (IDataReader dataReader = SelectCommand.ExecuteReader(CommandBehavior.SchemaOnly))
             {
-                if (dataReader is DataBuilderDbDataReader projDataReader)
+                if (dataReader is DataBuilderDbDataReader dataBuilderReader)
                 {
-                    DataTable? tableSchema = projDataReader.GetSchemaTable();
+                    DataTable? tableSchema = dataBuilderReader.GetSchemaTable();
 
                     if (tableSchema != null)
                     {
@@ -102,7 +102,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
             }
 
             // The command argument is what runs. SelectCommand only has to be non-null.
-            if (command is not DataBuilderDbCommand projCmd)
+            if (command is not DataBuilderDbCommand dataBuilderCommand)
             {
                 throw new ArgumentException();
             }
@@ -115,11 +115,11 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 throw new ArgumentNullException();
             }
 
-            using (IDataReader dataReader = projCmd.ExecuteReader(behavior))
+            using (IDataReader dataReader = dataBuilderCommand.ExecuteReader(behavior))
             {
-                if (dataReader is DataBuilderDbDataReader projDataReader)
+                if (dataReader is DataBuilderDbDataReader dataBuilderReader)
                 {
-                    int retVal = FillInternal(dataTable, projDataReader, startRecord, maxRecords);
+                    int retVal = FillInternal(dataTable, dataBuilderReader, startRecord, maxRecords);
 
                     dataReader.Close();
 
@@ -158,18 +158,18 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 throw new ArgumentNullException();
             }
 
-            if (command is not DataBuilderDbCommand projCmd)
+            if (command is not DataBuilderDbCommand dataBuilderCommand)
             {
                 throw new ArgumentException();
             }
 
             int retVal = 0;
 
-            using (IDataReader dataReader = projCmd.ExecuteReader(behavior))
+            using (IDataReader dataReader = dataBuilderCommand.ExecuteReader(behavior))
             {
-                if (dataReader is DataBuilderDbDataReader projDataReader)
+                if (dataReader is DataBuilderDbDataReader dataBuilderReader)
                 {
-                    retVal = FillInternal(outputTable, projDataReader);
+                    retVal = FillInternal(outputTable, dataBuilderReader);
                     dataReader.Close();
                 }
             }
@@ -188,7 +188,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <exception cref="ArgumentNullException">Thrown when the output table is null.</exception>
         protected int FillInternal(DataTable outputTable, IDataReader dataReader, int startRecord = 0, int maxRecords = int.MaxValue)
         {
-            if (dataReader is not DataBuilderDbDataReader projReader)
+            if (dataReader is not DataBuilderDbDataReader dataBuilderReader)
             {
                 throw new ArgumentException();
             }
@@ -206,7 +206,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
 
             // The output table takes the result columns before any row is added, so each row's
             // ItemArray has one slot per result column.
-            projReader.CopyResultsSchema(outputTable);
+            dataBuilderReader.CopyResultsSchema(outputTable);
             int recordCount = 0;
             int resultCount = 0;
 
