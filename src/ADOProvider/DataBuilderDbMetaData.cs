@@ -235,7 +235,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         {
             // The metadata table is named after the requested table name, which may be null or
             // empty when no restriction was given.
-            var columnsTable = new DataTable(tableName)
+            return new DataTable(tableName)
             {
                 Columns = {
                     new DataColumn(DataBuilderMetaDataConstants.ColumnNameColumn, typeof(string)),
@@ -250,8 +250,6 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                     new DataColumn(DataBuilderMetaDataConstants.TableTypeColumn, typeof(string))
                 }
             };
-
-            return columnsTable;
         }
 
         /// <summary>
