@@ -396,7 +396,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         {
             // A null column type gives a null name, which GetString then compares safely against
             // "DateTime".
-            return _queryEngine.GetColumnType(ordinal)?.Name ?? null;
+            return _queryEngine.GetColumnType(ordinal)?.Name;
         }
 
         /// <summary>
@@ -416,7 +416,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <returns></returns>
         public override String GetName(Int32 ordinal)
         {
-            return _queryEngine.GetColumnMame(ordinal); ;
+            return _queryEngine.GetColumnName(ordinal);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         /// <returns></returns>
         public override int GetOrdinal(string name)
         {
-            return _queryEngine.GetOrdinal(name); ;
+            return _queryEngine.GetOrdinal(name);
         }
 
         /// <summary>
@@ -521,9 +521,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 throw new ArgumentNullException(Resources.DataReaderNoResults);
             }
 
-            // The engine has already been checked above, so the null-conditional here never
-            // changes the outcome.
-            CopyTableSchema(_queryEngine?.Results, resultsOutput);
+            CopyTableSchema(_queryEngine.Results, resultsOutput);
         }
 
         /// <summary>
@@ -630,7 +628,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
                 {
                     // Each element is the raw value array of the current row; it is null when no
                     // row is current even though results exist.
-                    return _queryEngine.CurrentResult?.ItemArray ?? null;
+                    return _queryEngine.CurrentResult?.ItemArray;
                 }
 
                 // Guarding against 'index out of bounds', this is not part of the DataReader class
@@ -692,7 +690,7 @@ namespace Seagull.Data.DataBuilder.ADOProvider
         {
             // Byte and char copies both expect the column to hold a whole array of that element
             // type, except that a text column gives its characters.
-            var source = GetValue(ordinal) is string text && (object)text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
+            var source = GetValue(ordinal) is string text && text.ToCharArray() is T[] chars ? chars : GetTypedValue<T[]>(ordinal);
             if (source == null)
             {
                 // A null column value copies nothing and reports 0 instead of failing.
