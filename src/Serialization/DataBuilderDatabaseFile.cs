@@ -429,20 +429,20 @@ namespace Seagull.Data.DataBuilder.Serialization
             }
             if (DatabaseLocation.DatabaseNameChanged && string.IsNullOrWhiteSpace(DatabaseLocation.OriginalFileSystemFileName) == false)
             {
-                var saveAsFile = new DataBuilderDatabaseFile(new DataBuilderDatabaseLocation(DatabaseLocation.OriginalFileSystemFileName, false));
-                saveAsFile.DetermineState(false, OperationType.Save);
-                if (saveAsFile.IsInError == false && saveAsFile.IsConnected)
+                var originalFile = new DataBuilderDatabaseFile(new DataBuilderDatabaseLocation(DatabaseLocation.OriginalFileSystemFileName, false));
+                originalFile.DetermineState(false, OperationType.Save);
+                if (originalFile.IsInError == false && originalFile.IsConnected)
                 {
-                    if (saveAsFile.IsLegacy)
+                    if (originalFile.IsLegacy)
                     {     // if it's legacy - we might as well detach it. If not, it will not be possible to delete the file.
                         // The false argument is passed for the original file and true for the Save
                         // As target; its meaning lies in the converter.
-                        if (DataBuilderDatabaseFileConverter.DetachAndOrBackupFile(saveAsFile, false) == false)
+                        if (DataBuilderDatabaseFileConverter.DetachAndOrBackupFile(originalFile, false) == false)
                         {
                             return false;
                         }
                     }
-                    else if (DataBuilderDatabaseFileConverter.DropAndOrBackupFile(saveAsFile, false) == false)
+                    else if (DataBuilderDatabaseFileConverter.DropAndOrBackupFile(originalFile, false) == false)
                     {
                         return false;
                     }
