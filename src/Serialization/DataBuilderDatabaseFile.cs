@@ -1020,8 +1020,7 @@ namespace Seagull.Data.DataBuilder.Serialization
         /// </summary>
         public override int GetHashCode()
         {
-            var s = ToString();
-            return s?.GetHashCode() ?? base.GetHashCode();
+            return ToString()?.GetHashCode() ?? base.GetHashCode();
         }
     }
 }
