@@ -61,7 +61,7 @@ namespace Seagull.Data.DataBuilder.Serialization
                DatabaseLocation.FileSystemFileName = value;
                return;
             }
-            _filesystemFileName = value; ;
+            _filesystemFileName = value;
          }
       }
 
