@@ -376,7 +376,7 @@ namespace Seagull.Data.DataBuilder.SqlServer {
         var db = value.ToString();
         string path = null;
         value = row[valueFileName];
-        if (value != null || value != DBNull.Value) { path = value.ToString(); }
+        if (value != null && value != DBNull.Value) { path = value.ToString(); }
         if (string.IsNullOrWhiteSpace(db) || string.IsNullOrWhiteSpace(path)) { continue; }
         // Entries whose file no longer exists on disk are left out, so only databases with files
         // still present are listed.
